@@ -595,7 +595,7 @@ namespace DeclarationDGI
             }
 
             // Version d'essai : filigrane sur toutes les pages.
-            if (Licence.Statut == Licence.Etat.Essai) AjouterFiligraneEssai(doc);
+            if (Licence.Statut == StatutLicence.Essai) AjouterFiligraneEssai(doc);
             doc.Save(dest);
             return manquants;
         }

@@ -742,7 +742,7 @@ public class MainForm : FormBase
             return;
         }
         var c = new Contribuable();
-        var dlg = new SocieteForm(c, creation: true, supprimer: false);
+        var dlg = new SocieteForm(c, nouveau: true, supprimable: false);
         AfficherDansFenetre(dlg, ok => { if (ok) { Data.Societes.Add(c); Enregistrer(); } });
     }
 
@@ -777,7 +777,7 @@ public class MainForm : FormBase
         // that references it untouched.
         var copie = JsonSerializer.Deserialize<Contribuable>(JsonSerializer.Serialize(c))!;
         // Deletion is offered only when another company remains and the user holds the right.
-        var dlg = new SocieteForm(copie, creation: false, supprimer: Data.Societes.Count > 1 && Droits.SupprimerSociete);
+        var dlg = new SocieteForm(copie, nouveau: false, supprimable: Data.Societes.Count > 1 && Droits.SupprimerSociete);
         AfficherDansFenetre(dlg, ok =>
         {
             if (!ok) return;

@@ -1,0 +1,12 @@
+// TEMPORARY STUB (issue 4) — replaced by the real Echeances.cs
+namespace DeclarationDGI;
+public class Echeance { public Contribuable Societe { get; set; } = null!; public string Code { get; set; } = ""; public string Periode { get; set; } = ""; public DateTime Date { get; set; } public string Libelle { get; set; } = ""; public string Etat { get; set; } = ""; }
+public static class Echeances
+{
+    public static readonly string[] Mois = { "Janvier", "Février", "Mars", "Avril", "Mai", "Juin", "Juillet", "Août", "Septembre", "Octobre", "Novembre", "Décembre" };
+    public static int AnneeFiscale(string periode) => 0;
+    public static string LibellePeriode(string periode) => periode;
+    public static (Color fond, Color couleur) CouleursEtat(string etat) => (Color.White, Color.Black);
+    public static List<Echeance> Calculer(DonneesApp data, DateTime aujourdhui) => new();
+}
+public class EcheancesPage : Page { public EcheancesPage(MainForm app) : base(app) { } }

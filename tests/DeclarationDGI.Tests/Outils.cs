@@ -1,0 +1,90 @@
+using System.Reflection;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DeclarationDGI.Tests;
+
+/// <summary>
+/// Base of every test class: the program's data (HOME, XDG_CONFIG_HOME) lives in a temporary
+/// folder, set before the program's code first reads it; message boxes are answered by the test.
+/// </summary>
+public abstract class EssaiBase
+{
+    public static readonly string Racine = Path.Combine(Path.GetTempPath(), "dgi-tests-" + Guid.NewGuid().ToString("N"));
+
+    static EssaiBase()
+    {
+        Directory.CreateDirectory(Path.Combine(Racine, ".config"));
+        Environment.SetEnvironmentVariable("HOME", Racine);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Racine, ".config"));
+        Loc.Charger();
+        Licence.Initialiser();
+    }
+
+    /// <summary>Fresh data, as DataStore.Charger gives it on a first run.</summary>
+    protected static DonneesApp DonneesNeuves()
+    {
+        Session.Courant = null;
+        if (File.Exists(DataStore.FichierDb)) File.Delete(DataStore.FichierDb);
+        return DataStore.Charger();
+    }
+
+    /// <summary>Texts of the message boxes answered while <paramref name="action"/> ran.</summary>
+    protected static List<string> Repondre(Action action, DialogResult reponse = DialogResult.OK) =>
+        Repondre(action, _ => reponse);
+
+    /// <summary>
+    /// Runs <paramref name="action"/>; every modal window it opens (message box or dialog) is
+    /// handed to <paramref name="repondre"/>, which may fill it in, and is then closed with the
+    /// result it gives. Returns the texts of the message boxes met.
+    /// </summary>
+    protected static List<string> Repondre(Action action, Func<Form, DialogResult> repondre)
+    {
+        var textes = new List<string>();
+        var connues = new HashSet<Form>(Application.OpenForms.Cast<Form>());
+        var t = new System.Windows.Forms.Timer { Interval = 150 };
+        t.Tick += (_, _) =>
+        {
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+            {
+                if (connues.Contains(f) || !f.Visible || !f.Modal) continue;
+                connues.Add(f);
+                if (f.GetType().Name.Contains("MessageBox")) textes.Add(TexteDe(f));
+                var r = repondre(f);
+                if (r != DialogResult.None) f.DialogResult = r;
+                break;
+            }
+        };
+        t.Start();
+        try { action(); }
+        finally { t.Stop(); t.Dispose(); }
+        return textes;
+    }
+
+    /// <summary>All the texts a window shows, its title first.</summary>
+    protected static string TexteDe(Control c) =>
+        string.Join("\n", new[] { c.Text }.Concat(Tous(c).Select(x => x.Text)).Concat(MessageDe(c)).Where(s => !string.IsNullOrEmpty(s)));
+
+    // Mono draws a message box's text without a Label: it is kept in a private field.
+    private static IEnumerable<string> MessageDe(Control c) =>
+        c.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+            .Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(c) as string ?? "");
+
+    protected static IEnumerable<Control> Tous(Control c) =>
+        c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Tous(x)));
+
+    protected static T Trouver<T>(Control c, string texte) where T : Control =>
+        Tous(c).OfType<T>().First(x => x.Text.Trim().Contains(texte));
+
+    protected static void Cliquer(Control c, string texte) => Trouver<Button>(c, texte).PerformClick();
+
+    /// <summary>Lets the windows handle their pending messages.</summary>
+    protected static void Attendre(int ms = 100)
+    {
+        var fin = DateTime.Now.AddMilliseconds(ms);
+        do { Application.DoEvents(); Thread.Sleep(10); } while (DateTime.Now < fin);
+    }
+
+    protected static object? Champ(object o, string nom) =>
+        o.GetType().GetField(nom, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(o);
+}

@@ -1,0 +1,93 @@
+using System.Reflection;
+
+namespace DeclarationDGI.Tests;
+
+public class LicenceTests : EssaiBase
+{
+    private static Button Bouton(Form f, string texte) => Tous(f).OfType<Button>().First(b => b.Text == texte);
+
+    private static (StatutLicence, int, int) EtatActuel() => (Licence.Statut, Licence.JoursRestants, Licence.ProlongationsUtilisees);
+
+    /// <summary>Runs a click whose message box may come after an await, until that box is answered.</summary>
+    private static List<string> CliquerEtAttendreMessage(Form f, string bouton)
+    {
+        bool vu = false;
+        return Repondre(() =>
+        {
+            Bouton(f, bouton).PerformClick();
+            for (int i = 0; i < 300 && !vu; i++) Attendre(100);
+        }, _ => { vu = true; return DialogResult.OK; });
+    }
+
+    [Fact]
+    public void Refuser_propose_la_fenetre_licence_qui_montre_l_identifiant_du_poste()
+    {
+        string? fenetre = null;
+        List<string> messages = Repondre(() => LicenceUi.Refuser(null!, LicenceUi.MessageEssaiTermine), f =>
+        {
+            if (f is not LicenceForm) return DialogResult.Yes;
+            fenetre = TexteDe(f);
+            return DialogResult.Cancel;
+        });
+
+        Assert.Contains("Ouvrir la fenêtre Licence ?", Assert.Single(messages));
+        Assert.Contains(Licence.IdMachine, fenetre);
+        Assert.Contains("Période d'essai", fenetre);
+    }
+
+    [Theory]
+    [InlineData("AAAAA-AAAAA-AAAAA-AAAAA")] // shaped like a key, wrong
+    [InlineData("AAAA-AAAA-AAAA-AAAA")]     // shaped like an extension code, wrong
+    public void Un_code_faux_est_refuse_et_ne_change_rien(string code)
+    {
+        var avant = EtatActuel();
+        using var f = new LicenceForm();
+        f.Show();
+        ((TextBox)Champ(f, "txtCode")!).Text = code;
+
+        List<string> messages = CliquerEtAttendreMessage(f, "Activer");
+
+        Assert.Contains("Code invalide pour ce poste.", Assert.Single(messages));
+        Assert.Equal(avant, EtatActuel());
+    }
+
+    [Theory]
+    [InlineData("", "Saisissez d'abord le titulaire de la licence")]
+    [InlineData("SARL Essai", "Connexion impossible au serveur ZENTATIX.")]
+    public void Activation_en_ligne_sans_serveur_laisse_le_statut(string titulaire, string attendu)
+    {
+        var avant = EtatActuel();
+        string titulaireAvant = Licence.Titulaire;
+        using var f = new LicenceForm();
+        f.Show();
+        ((TextBox)Champ(f, "txtTitulaire")!).Text = titulaire;
+
+        List<string> messages;
+        // The holder is kept in the machine's licence state: put back the one it had.
+        try { messages = CliquerEtAttendreMessage(f, "Activer en ligne"); }
+        finally { Licence.Titulaire = titulaireAvant; }
+
+        Assert.Contains(attendu, Assert.Single(messages));
+        Assert.Equal(avant, EtatActuel());
+        Assert.True(Bouton(f, "Activer en ligne").Enabled);
+    }
+
+    [Fact]
+    public void Le_ping_du_demarrage_est_marque_sans_serveur()
+    {
+        // The machine's licence state may hold a recent ping: make it due, in memory only.
+        var etat = (EtatLicence)typeof(Licence).GetProperty("Etat", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        etat.DernierPing = default;
+        Assert.True(Licence.PingDu);
+
+        using var f = new MainForm(DonneesNeuves());
+        Repondre(() =>
+        {
+            f.Show();
+            for (int i = 0; i < 300 && Licence.PingDu; i++) Attendre(100);
+        }, _ => DialogResult.Cancel);
+
+        Assert.False(Licence.PingDu);
+        f.Close();
+    }
+}

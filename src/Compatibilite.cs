@@ -3,13 +3,14 @@ using System.Security.Cryptography;
 
 namespace DeclarationDGI
 {
-    /// <summary>Démarrage de l'interface : styles visuels et rendu de texte compatible.</summary>
-    internal static class ApplicationConfiguration
+    /// <summary>Démarrage de l'interface : styles visuels, rendu de texte compatible, police des PDF.</summary>
+    public static class ApplicationConfiguration
     {
         public static void Initialize()
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            PdfSharp.Fonts.GlobalFontSettings.FontResolver = new PolicesPdf();
         }
     }
 

@@ -6,7 +6,8 @@ namespace DeclarationDGI.Tests;
 
 /// <summary>
 /// Base of every test class: the program's data (HOME, XDG_CONFIG_HOME) lives in a temporary
-/// folder, set before the program's code first reads it; message boxes are answered by the test.
+/// folder, set before the program's code first reads it; the start of Program.Main runs once;
+/// message boxes are answered by the test.
 /// </summary>
 public abstract class EssaiBase
 {
@@ -17,6 +18,7 @@ public abstract class EssaiBase
         Directory.CreateDirectory(Path.Combine(Racine, ".config"));
         Environment.SetEnvironmentVariable("HOME", Racine);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Racine, ".config"));
+        ApplicationConfiguration.Initialize();
         Loc.Charger();
         Licence.Initialiser();
     }

@@ -89,7 +89,7 @@ public class IconeContact : Control
         }
         Cursor = Cursors.Hand;
         DoubleBuffered = true;
-        SetStyle(ControlStyles.Selectable, true);
+        SetStyle(ControlStyles.Selectable | ControlStyles.SupportsTransparentBackColor, true);
         BackColor = Color.Transparent;
         // The tooltip is rebuilt on each hover, so it always shows the current field value.
         MouseEnter += (_, _) => _info.SetToolTip(this, (_whatsapp ? "WhatsApp : " : "E-mail : ") + (_valeur() ?? "").Trim());

@@ -33,6 +33,7 @@ public class SocieteForm : FormBase
     private readonly TextBox txtRecette = new();
     private readonly TextBox txtBP = new();
     private readonly TextBox txtTel = new();
+    private readonly TextBox txtEmail = new(), txtWhatsApp = new(), txtVilleAr = new(), txtCommuneAr = new();
     private readonly TextBox txtCodeActivite = new();
     private readonly CheckBox chkSalaries = new() { AutoSize = true, Text = "L'entreprise emploie des salariés (G50 ter trimestrielle + volet salaires de la G12 bis)" };
     private readonly CheckBox chkCloturee = new() { AutoSize = true, Text = "Société clôturée (archivée) : retirée des échéances, notifications et nouvelles déclarations" };
@@ -151,8 +152,12 @@ public class SocieteForm : FormBase
         AjouterChamp(g3, "Adresse du domicile du contribuable", txtAdrDomicile, 0, 1, 2);
         AjouterChamp(g3, "Numéro de téléphone", txtTel, 0, 2);
 
-        var gBP = Carte("Business Partner", "Référence BP");
+        var gBP = Carte("Business Partner", "Référence BP, e-mail, WhatsApp et adresse en arabe");
         AjouterChamp(gBP, "Business Partner (BP)", txtBP, 0, 0, 2);
+        AjouterChamp(gBP, "E-mail", txtEmail, 0, 1, icone: new IconeContact(false, () => txtEmail.Text));
+        AjouterChamp(gBP, "WhatsApp", txtWhatsApp, 1, 1, icone: new IconeContact(true, () => txtWhatsApp.Text));
+        AjouterChamp(gBP, "Ville (en arabe)", txtVilleAr, 0, 2);
+        AjouterChamp(gBP, "Commune (en arabe)", txtCommuneAr, 1, 2);
 
         var g4 = Carte("Rattachement fiscal", "Régime et en-tête des formulaires DGI");
         AjouterChamp(g4, "Régime fiscal", cboRegime, 0, 0, 2);
@@ -177,6 +182,7 @@ public class SocieteForm : FormBase
         cboWilaya.Text = Aff(s.Wilaya, null, true); // sélection silencieuse (formulaire pas encore affiché)
         txtStructure.Text = s.Structure; txtRecette.Text = s.Recette; cboCommune.Text = s.Commune;
         txtBP.Text = s.BP; txtTel.Text = s.Telephone; txtCodeActivite.Text = s.CodeActivite;
+        txtEmail.Text = s.Email; txtWhatsApp.Text = s.WhatsApp; txtVilleAr.Text = s.VilleAr; txtCommuneAr.Text = s.CommuneAr;
         chkSalaries.Checked = s.ASalaries; chkNouveau.Checked = s.NouveauContribuable; chkCloturee.Checked = s.Cloturee;
         // Régime : l'édition Basic n'autorise que l'IFU (forfaitaire) et l'auto-entrepreneur.
         foreach (var r in new[] { Regime.Reel, Regime.ReelSimplifie, Regime.Forfaitaire, Regime.AutoEntrepreneur }) cboRegime.Items.Add(r.Libelle());
@@ -348,6 +354,10 @@ public class SocieteForm : FormBase
         {
             Loc.Box("Saisissez le nom de la société.", "Société", MessageBoxButtons.OK, MessageBoxIcon.None); return;
         }
+        if (!Contact.EmailValide(txtEmail.Text))
+        {
+            Loc.Box("L'adresse e-mail n'est pas valide.", "Société", MessageBoxButtons.OK, MessageBoxIcon.None); return;
+        }
         // Contrôle de licence sur le régime saisi.
         var regimeSaisi = cboRegime.SelectedIndex >= 0 ? (Regime)cboRegime.SelectedIndex : _s.Regime;
         // Same licence rule as Regime_Change, applied again to the value about to be saved.
@@ -362,6 +372,7 @@ public class SocieteForm : FormBase
         _s.AdresseActivite = txtAdrActivite.Text.Trim(); _s.AdresseDomicile = txtAdrDomicile.Text.Trim();
         _s.Wilaya = ValeurFr(cboWilaya); _s.Structure = txtStructure.Text.Trim(); _s.Recette = txtRecette.Text.Trim(); _s.Commune = ValeurFr(cboCommune);
         _s.BP = txtBP.Text.Trim(); _s.Telephone = txtTel.Text.Trim(); _s.CodeActivite = txtCodeActivite.Text.Trim(); _s.ASalaries = chkSalaries.Checked;
+        _s.Email = txtEmail.Text.Trim(); _s.WhatsApp = txtWhatsApp.Text.Trim(); _s.VilleAr = txtVilleAr.Text.Trim(); _s.CommuneAr = txtCommuneAr.Text.Trim();
         _s.NouveauContribuable = chkNouveau.Checked;
         // The date is recorded only when an open company becomes closed. This test must read
         // _s.Cloturee before the next lines overwrite it. Unticking the box clears the date.

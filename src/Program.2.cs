@@ -33,6 +33,8 @@ namespace DeclarationDGI
                 relanceLangue = false;
                 var fenetre = new MainForm(donnees);
                 Application.Run(fenetre);
+                // After a restore the program restarts on the restored base (as after a logout).
+                if (fenetre.Restauration) donnees = DataStore.Charger();
                 // A language change restarts with the same session; a logout clears it and shows
                 // login again; any other close exits.
                 if (fenetre.ChangementLangue)

@@ -16,6 +16,8 @@ public class MainForm : FormBase
     public DonneesApp Data { get; }
     public bool Deconnexion { get; private set; }
     public bool ChangementLangue { get; private set; }
+    /// <summary>Set by a restore: nothing is saved any more, and Program.Main reloads the restored data.</summary>
+    public bool Restauration { get; private set; }
 
     public MainForm(DonneesApp data)
     {
@@ -539,6 +541,14 @@ public class MainForm : FormBase
         dlg.ShowDialog(this);
     }
 
+    /// <summary>After a restore: closes without saving; Program.Main restarts on the restored data, login included.</summary>
+    public void RedemarrerApresRestauration()
+    {
+        Restauration = true;
+        Deconnexion = true;
+        Close();
+    }
+
     private void SeDeconnecter()
     {
         if (Session.Courant == null) return;
@@ -631,6 +641,8 @@ public class MainForm : FormBase
 
     public void Enregistrer()
     {
+        // After a restore the data in memory is the old data: it must not overwrite the restored base.
+        if (Restauration) return;
         DataStore.Enregistrer(Data);
         MajNotifications();
     }

@@ -113,10 +113,20 @@ CREATE INDEX IF NOT EXISTS ix_decl_societe ON declarations (societe_id, periode)
         var c = new SqliteConnection(new SqliteConnectionStringBuilder
         {
             DataSource = chemin ?? FichierDb,
-            Password = Cle(),
             Pooling = false,
         }.ToString());
         c.Open();
+        // Keyed here rather than by the connection string's Password: Microsoft.Data.Sqlite first
+        // runs a SELECT there, which SQLite 3.48+ refuses on an encrypted file before its key. The
+        // count forces decryption, so a wrong key still fails at opening. The key is hex text, so it
+        // can stand in the PRAGMA, which takes no parameter.
+        try
+        {
+            using var cle = c.CreateCommand();
+            cle.CommandText = $"PRAGMA key = '{Cle()}'; SELECT COUNT(*) FROM sqlite_master;";
+            cle.ExecuteNonQuery();
+        }
+        catch { c.Dispose(); throw; }
         return c;
     }
     private static void Exec(SqliteConnection c, SqliteTransaction t, string sql, params (string, object)[] p)

@@ -118,7 +118,9 @@ namespace DeclarationDGI
                 especes, cheque, lblNumero, numero, Texte("Date du paiement"), date })
                 payerBox.Controls.Add(ct);
 
-            var boutons = new FlowLayoutPanel { AutoSize = true,
+            // One row: Mono wraps a flow panel whose width equals its content and then cuts off
+            // the second button.
+            var boutons = new FlowLayoutPanel { AutoSize = true, WrapContents = false,
                 Margin = new Padding(0, 10, 0, 0) };
             boutons.Controls.Add(Bouton(Payee ? "Enregistrer" : "Valider le paiement", true, () =>
             {

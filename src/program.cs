@@ -705,6 +705,8 @@ public class MainForm : FormBase
         };
         panel.Controls.Add(flux);
         panel.Controls.Add(entete);
+        // The popup is no child of the form, so the form's translation never reaches it.
+        Loc.Appliquer(panel);
         // AutoSize is off so the host keeps exactly the panel's computed size.
         drop.Items.Add(new ToolStripControlHost(panel) { Margin = Padding.Empty, Padding = Padding.Empty, AutoSize = false, Size = panel.Size });
         // align sur le bord droit de la cloche, juste en dessous

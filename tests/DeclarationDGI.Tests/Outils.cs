@@ -85,6 +85,21 @@ public abstract class EssaiBase
         do { Application.DoEvents(); Thread.Sleep(10); } while (DateTime.Now < fin);
     }
 
+    /// <summary>What the main window shows now: a page, or a form placed in its frame.</summary>
+    protected static Control Contenu(MainForm f) => ((Panel)Champ(f, "contenu")!).Controls[0];
+
+    /// <summary>A click on what is no button: a label, a link, a card.</summary>
+    protected static void Clic(Control c) =>
+        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(c, new object[] { EventArgs.Empty });
+
+    /// <summary>A click on a row of a grid.</summary>
+    protected static void Clic(DataGridView g, int ligne)
+    {
+        g.CurrentCell = g.Rows[ligne].Cells[0];
+        typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(g, new object[] { new DataGridViewCellEventArgs(0, ligne) });
+    }
+
     protected static object? Champ(object o, string nom) =>
         o.GetType().GetField(nom, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(o);
 }

@@ -96,7 +96,9 @@ public class MainForm : FormBase
         // language or update text change.
         user.SizeChanged += (s, e) => Placer();
         header.Resize += (s, e) => Placer();
-        _btnMaj.SizeChanged += (s, e) => Placer();
+        // Mono sets a resized control back to its old position after its SizeChanged handlers, so
+        // the move waits until the resize is over.
+        _btnMaj.SizeChanged += (s, e) => { if (IsHandleCreated) BeginInvoke(new Action(Placer)); else Placer(); };
 
         // ===== Barre latérale =====
         var menu = new Panel { Dock = DockStyle.Left, Width = 230, BackColor = Theme.Sidebar, Padding = new Padding(10, 14, 10, 10) };
@@ -336,8 +338,9 @@ public class MainForm : FormBase
         }
         catch (Exception ex)
         {
-            MajBoutonMaj();
             Loc.Box("Mise à jour impossible : " + ex.Message, "Mise à jour", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            // After the box: a progress report still queued runs while it shows and would stay.
+            MajBoutonMaj();
         }
         finally { _majEnCours = false; }
     }

@@ -29,6 +29,8 @@ if [ ! -f "$run/updates.example.crt" ]; then
     openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=updates.example" \
         -addext "subjectAltName=DNS:updates.example" \
         -keyout "$run/updates.example.key" -out "$run/updates.example.crt" 2>/dev/null
+    # A former certificate for this name shares its file in the store: it is removed first.
+    $sudo cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
 fi
 cat /etc/ssl/certs/ca-certificates.crt "$run/updates.example.crt" >"$run/confiance.crt"
 $sudo cert-sync --quiet "$run/confiance.crt"
@@ -36,8 +38,9 @@ $sudo cert-sync --quiet "$run/confiance.crt"
 grep -qE '^[[:space:]]*127\.0\.0\.1[[:space:]].*\bupdates\.example\b' /etc/hosts ||
     echo "127.0.0.1 updates.example" | $sudo tee -a /etc/hosts >/dev/null
 
+: >"$run/log"
 $sudo setsid python3 "$ici/serveur.py" "$version" "$run/updates.example.crt" "$run/updates.example.key" \
-    </dev/null >"$run/log" 2>&1 &
+    </dev/null >>"$run/log" 2>&1 &
 echo $! >"$run/pid"
 
 # Ready once it says it listens (serveur.py prints that after binding the port).

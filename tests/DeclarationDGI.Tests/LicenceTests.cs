@@ -53,9 +53,10 @@ public class LicenceTests : EssaiBase
 
     [Theory]
     [InlineData("", "Saisissez d'abord le titulaire de la licence")]
-    [InlineData("SARL Essai", "Connexion impossible au serveur ZENTATIX.")]
-    public void Activation_en_ligne_sans_serveur_laisse_le_statut(string titulaire, string attendu)
+    [InlineData("SARL Essai", "Votre demande a été envoyée à ZENTATIX")]
+    public void Activation_en_ligne_refusee_laisse_le_statut(string titulaire, string attendu)
     {
+        StandIn("1.0.0");
         var avant = EtatActuel();
         string titulaireAvant = Licence.Titulaire;
         using var f = new LicenceForm();
@@ -80,12 +81,17 @@ public class LicenceTests : EssaiBase
         etat.DernierPing = default;
         Assert.True(Licence.PingDu);
 
+        StandIn("stop");
         using var f = new MainForm(DonneesNeuves());
-        Repondre(() =>
+        try
         {
-            f.Show();
-            for (int i = 0; i < 300 && Licence.PingDu; i++) Attendre(100);
-        }, _ => DialogResult.Cancel);
+            Repondre(() =>
+            {
+                f.Show();
+                for (int i = 0; i < 300 && Licence.PingDu; i++) Attendre(100);
+            }, _ => DialogResult.Cancel);
+        }
+        finally { StandIn("1.0.0"); }
 
         Assert.False(Licence.PingDu);
         f.Close();

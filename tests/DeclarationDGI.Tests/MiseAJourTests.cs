@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO.Compression;
 
 namespace DeclarationDGI.Tests;
@@ -12,17 +11,9 @@ public class MiseAJourTests : EssaiBase, IDisposable
     private static readonly string Manifeste = new Parametres().UrlMiseAJour;
     private string? _version;
 
-    /// <summary>(Re)starts the stand-in announcing <paramref name="version"/>.</summary>
     private void Serveur(string version)
     {
-        var dossier = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dossier.FullName, "stubs", "start.sh"))) dossier = dossier.Parent!;
-        var psi = new ProcessStartInfo("bash", $"\"{Path.Combine(dossier.FullName, "stubs", "start.sh")}\" {version}")
-        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        using var p = Process.Start(psi)!;
-        string sortie = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        Assert.True(p.ExitCode == 0, sortie);
+        StandIn(version);
         _version = version;
     }
 

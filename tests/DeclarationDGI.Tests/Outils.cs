@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -104,4 +105,17 @@ public abstract class EssaiBase
 
     protected static object? Champ(object o, string nom) =>
         o.GetType().GetField(nom, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(o);
+
+    /// <summary>Runs stubs/start.sh, the stand-in of updates.example, with a version to announce or "stop".</summary>
+    protected static void StandIn(string argument)
+    {
+        var dossier = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dossier.FullName, "stubs", "start.sh"))) dossier = dossier.Parent!;
+        var psi = new ProcessStartInfo("bash", $"\"{Path.Combine(dossier.FullName, "stubs", "start.sh")}\" {argument}")
+        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        using var p = Process.Start(psi)!;
+        string sortie = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        Assert.True(p.ExitCode == 0, sortie);
+    }
 }

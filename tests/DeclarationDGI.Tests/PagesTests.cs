@@ -77,4 +77,26 @@ public class PagesTests : EssaiBase
         Assert.Equal("Avant", DataStore.Charger().Societes[0].Nom);
         Assert.Contains(DataStore.ListeSauvegardes(), s => s.Name.StartsWith("avant_restauration_"));
     }
+
+    [Fact]
+    public void La_recolte_apporte_les_formulaires_du_serveur_et_liste_les_autres()
+    {
+        StandIn("1.0.0");
+        if (Directory.Exists(DataStore.DossierFormulaires)) Directory.Delete(DataStore.DossierFormulaires, true);
+        var (f, page) = Ouvrir(DonneesNeuves(), "Documents");
+
+        bool vu = false;
+        var messages = Repondre(() =>
+        {
+            Cliquer(page, "Récolter les PDF");
+            for (int i = 0; i < 300 && !vu; i++) Attendre(100);
+        }, _ => { vu = true; return DialogResult.OK; });
+
+        // The stand-in holds the three forms the program fills; the others are reported.
+        Assert.Contains("3 PDF téléchargé(s) depuis https://updates.example/declaration/files.", Assert.Single(messages));
+        Assert.Contains("Échecs :", messages[0]);
+        Assert.Equal(new[] { "G12.pdf", "G12_bis.pdf", "G50_ter.pdf" },
+            Directory.GetFiles(DataStore.DossierFormulaires).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+        f.Close();
+    }
 }

@@ -113,10 +113,12 @@ CREATE INDEX IF NOT EXISTS ix_decl_societe ON declarations (societe_id, periode)
         var c = new SqliteConnection(new SqliteConnectionStringBuilder
         {
             DataSource = chemin ?? FichierDb,
-            Password = Cle(),
             Pooling = false,
         }.ToString());
         c.Open();
+        // The key goes in before any statement: SQLite3MC reads the file at the first one, and
+        // the connection string's Password runs a query before keying (an existing base then fails).
+        SqliteException.ThrowExceptionForRC(SQLitePCL.raw.sqlite3_key(c.Handle, Encoding.UTF8.GetBytes(Cle())), c.Handle);
         return c;
     }
     private static void Exec(SqliteConnection c, SqliteTransaction t, string sql, params (string, object)[] p)

@@ -113,10 +113,12 @@ CREATE INDEX IF NOT EXISTS ix_decl_societe ON declarations (societe_id, periode)
         var c = new SqliteConnection(new SqliteConnectionStringBuilder
         {
             DataSource = chemin ?? FichierDb,
-            Password = Cle(),
             Pooling = false,
         }.ToString());
         c.Open();
+        // The key goes in before any statement: Microsoft.Data.Sqlite 8 runs a query before its
+        // PRAGMA key, which SQLite 3.48+ refuses on an encrypted file ("file is not a database").
+        SQLitePCL.raw.sqlite3_key(c.Handle, Encoding.UTF8.GetBytes(Cle()));
         return c;
     }
     private static void Exec(SqliteConnection c, SqliteTransaction t, string sql, params (string, object)[] p)

@@ -1,0 +1,64 @@
+using System.Reflection;
+
+namespace DeclarationDGI.Tests;
+
+public class MenusTests : EssaiBase
+{
+    static ToolStripMenuItem Entree(MainForm f, string menu, string texte) =>
+        f.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().First(m => m.Text == menu)
+            .DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith(texte));
+
+    [Fact]
+    public void Ctrl_1_a_Ctrl_8_menent_aux_huit_pages()
+    {
+        using var f = new MainForm(DonneesNeuves());
+        f.Show();
+        // A key press reaches the menu's shortcuts through the form's ProcessCmdKey.
+        var touche = typeof(Form).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var pages = new[] { "Vue générale", "Mes sociétés", "Déclarations", "Paiements", "Échéances", "Documents", "Simulateurs", "Paramètres" };
+        for (int i = 7; i >= 0; i--)
+        {
+            Assert.True((bool)touche.Invoke(f, [Message.Create(f.Handle, 0x100, IntPtr.Zero, IntPtr.Zero), Keys.Control | (Keys.D1 + i)])!);
+            Assert.Equal(pages[i], Champ(f, "_courante"));
+        }
+        f.Close();
+    }
+
+    [Fact]
+    public void Dossier_des_donnees_page_DGI_et_a_propos()
+    {
+        using var f = new MainForm(DonneesNeuves());
+        // Mono 6.8 hands no folder or web address to the desktop, xdg-open or not (mono/mono#19836):
+        // MainForm.Ouvrir says so and the program carries on.
+        Assert.Contains("Ouverture impossible", Assert.Single(Repondre(Entree(f, "&Fichier", "Ouvrir le dossier des données").PerformClick)));
+        Assert.Contains("Ouverture impossible", Assert.Single(Repondre(Entree(f, "&Aide", "Page officielle DGI").PerformClick)));
+        Assert.Contains("DigiFiscal " + typeof(MainForm).Assembly.GetName().Version!.ToString(3), Assert.Single(Repondre(Entree(f, "&Aide", "À propos").PerformClick)));
+    }
+
+    [Fact]
+    public void Le_guide_s_ouvre_sur_sa_section_et_la_recherche_filtre_la_liste()
+    {
+        using var f = new MainForm(DonneesNeuves());
+        var vu = new List<string>();
+        foreach (var entree in new[] { "Guide utilisateur", "Raccourcis clavier", "Dépannage" })
+            Repondre(Entree(f, "&Aide", entree).PerformClick, g =>
+            {
+                var (liste, texte) = ((ListBox)Champ(g, "toc")!, (RichTextBox)Champ(g, "txt")!);
+                vu.Add(liste.SelectedItem.ToString().Trim() + " | " + texte.Lines[0]);
+                if (entree == "Dépannage")
+                {
+                    var recherche = (TextBox)Champ(g, "recherche")!;
+                    recherche.Text = "ctrl+";
+                    vu.Add(string.Join(", ", liste.Items.Cast<string>().Select(x => x.Trim())));
+                    recherche.Text = "xyzzy";
+                    vu.Add(liste.Items.Count + " | " + texte.Text);
+                }
+                return DialogResult.Cancel;
+            });
+        Assert.Equal(new[]
+        {
+            "Bienvenue | Bienvenue", "Raccourcis clavier | Raccourcis clavier", "Dépannage | Dépannage",
+            "Démarrer en 5 minutes, Mes sociétés, Raccourcis clavier", "0 | Aucun résultat.",
+        }, vu);
+    }
+}

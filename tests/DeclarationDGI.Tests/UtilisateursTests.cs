@@ -65,6 +65,17 @@ public class UtilisateursTests : EssaiBase
         Assert.Equal(("Karim Benali", Role.Operateur, false), (karim.NomComplet, karim.Role, karim.Actif));
         Assert.Equal(new[] { "admin", "Karim Benali" }, ((ListView)Champ(f, "liste")!).Items.Cast<ListViewItem>().Select(i => i.Text));
 
+        // An administrator resets another account's password without knowing the current one.
+        var reinit = Repondre(() => Cliquer(f, "Mot de passe…"), m =>
+        {
+            if (m is not MotDePasseForm) return DialogResult.OK;
+            foreach (var t in Tous(m).OfType<TextBox>()) t.Text = "nouveau2027";
+            m.BeginInvoke((MethodInvoker)(() => Cliquer(m, "Enregistrer")));
+            return DialogResult.None;
+        });
+        Assert.Contains("Mot de passe modifié.", Assert.Single(reinit));
+        Assert.True(MotsDePasse.Verifier("nouveau2027", DataStore.Charger().Utilisateurs.Single(u => u.Login == "karim")));
+
         Assert.Contains("Supprimer le compte « karim »", Assert.Single(Repondre(() => Cliquer(f, "Supprimer"), DialogResult.Yes)));
         Assert.Equal("admin", Assert.Single(DataStore.Charger().Utilisateurs).Login);
     }

@@ -9,7 +9,7 @@ public class PagesTests : EssaiBase
         f.Show();
         f.Aller(nom);
         Attendre();
-        return (f, (Page)((Panel)Champ(f, "contenu")!).Controls[0]);
+        return (f, (Page)Contenu(f));
     }
 
     private static string Libelle(Control page, string debut) => Tous(page).OfType<Label>().First(l => l.Text.StartsWith(debut)).Text;

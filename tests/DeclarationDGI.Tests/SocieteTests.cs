@@ -59,7 +59,7 @@ public class SocieteTests : EssaiBase
         f.Aller("Mes sociétés");
         f.AjouterSociete();
         Attendre(300);
-        var fiche = ((Panel)Champ(f, "contenu")!).Controls.OfType<SocieteForm>().Single();
+        var fiche = (SocieteForm)Contenu(f);
         ((TextBox)Champ(fiche, "txtNom")!).Text = "SARL Tell";
         return (f, fiche);
     }
@@ -84,7 +84,7 @@ public class SocieteTests : EssaiBase
         var s = donnees.Societes.Single(x => x.Nom == "SARL Tell");
         Assert.Equal(("Sidi Bel Abbès", "Telagh", "contact@tell.dz", "0555 12 34 56", "تلاغ", "بلدية تلاغ"),
             (s.Wilaya, s.Commune, s.Email, s.WhatsApp, s.VilleAr, s.CommuneAr));
-        Assert.Equal(2, Tous((Panel)Champ(f, "contenu")!).OfType<IconeContact>().Count());
+        Assert.Equal(2, Tous(Contenu(f)).OfType<IconeContact>().Count());
 
         var d = new Declaration { Code = "G12", Periode = "2024", SocieteId = s.Id };
         Assert.Equal("Sidi Bel Abbès", PdfRemplisseur.Valeurs("G12", s, d)["@DIW"].Valeur);
@@ -95,7 +95,7 @@ public class SocieteTests : EssaiBase
             Assert.Equal(("سيدي بلعباس", "بلدية تلاغ"), (v["@DIW"].Valeur, v["@COMMUNE"].Valeur));
         }
         finally { Loc.Definir(false); }
-        f.Dispose();
+        f.Close();
     }
 
     [Fact]
@@ -109,7 +109,7 @@ public class SocieteTests : EssaiBase
 
         Assert.Contains(textes, t => t.Contains("L'adresse e-mail n'est pas valide."));
         Assert.DoesNotContain(donnees.Societes, x => x.Nom == "SARL Tell");
-        Assert.Contains(fiche, ((Panel)Champ(f, "contenu")!).Controls.Cast<Control>());
+        Assert.Same(fiche, Contenu(f));
         f.Dispose();
     }
 }

@@ -53,7 +53,9 @@ public abstract class EssaiBase
                 if (connues.Contains(f) || !f.Visible || !f.Modal) continue;
                 connues.Add(f);
                 if (f.GetType().Name.Contains("MessageBox")) textes.Add(TexteDe(f));
-                var r = repondre(f);
+                // A window the test cannot answer is closed, so the test fails instead of waiting.
+                DialogResult r;
+                try { r = repondre(f); } catch { r = DialogResult.Cancel; }
                 if (r != DialogResult.None) f.DialogResult = r;
                 break;
             }

@@ -11,6 +11,8 @@ public class PaiementsTests : EssaiBase
     // Mono's open dialog: the file name typed, then "Open".
     static DialogResult Choisir(Form dialogue, string chemin)
     {
+        // Mono's dialog says so when its first folder (the desktop) is missing.
+        if (dialogue.GetType().Name.Contains("MessageBox")) return DialogResult.OK;
         Tous(dialogue).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = chemin;
         Cliquer(dialogue, "Open");
         return DialogResult.None;

@@ -241,6 +241,8 @@ public class PositionnementForm : FormBase
         string cle = fich;
         if (_fonds.TryGetValue(cle, out var f)) return f;
         try { f = File.Exists(fich) ? Image.FromFile(fich) : null; } catch { f = null; }
+        // Mono leaves this double-buffered control blank with a 24-bit picture: a 32-bit copy is drawn.
+        if (f != null) using (var brut = f) f = new Bitmap(brut);
         _fonds[cle] = f!;
         return f;
     }

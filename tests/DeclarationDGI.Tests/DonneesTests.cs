@@ -71,9 +71,7 @@ public class DonneesTests : EssaiBase
         Assert.Equal(copie, File.ReadAllBytes(auto));   // later saves of the day leave it alone
 
         using var f = new MainForm(d);
-        var sauver = f.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>())
-            .First(i => i.Text == "Sauvegarder maintenant");
-        Assert.Contains("Sauvegarde créée dans le dossier Sauvegardes.", Assert.Single(Repondre(sauver.PerformClick)));
+        Assert.Contains("Sauvegarde créée dans le dossier Sauvegardes.", Assert.Single(Repondre(Entree(f, "&Fichier", "Sauvegarder maintenant").PerformClick)));
         Assert.Equal(new[] { "auto", "manuel" }, DataStore.ListeSauvegardes().Select(x => x.Name.Split('_')[0]).OrderBy(x => x));
     }
 }

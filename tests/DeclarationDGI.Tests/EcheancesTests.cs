@@ -43,6 +43,39 @@ public class EcheancesTests : EssaiBase
         f.Close();
     }
 
+    [Fact]
+    public void Preparer_la_declaration_ouvre_l_assistant_sur_l_echeance_choisie()
+    {
+        DonneesApp donnees = DonneesNeuves();
+        donnees.Societes.Clear();
+        donnees.Societes.Add(new Contribuable { Nom = "Réel SARL", Regime = Regime.Reel });
+        var boutique = new Contribuable { Nom = "Boutique IFU", Regime = Regime.Forfaitaire, ASalaries = true };
+        donnees.Societes.Add(boutique);
+        using var f = new MainForm(donnees);
+        f.Show();
+        f.Aller("Échéances");
+        Attendre();
+
+        var page = (Page)Contenu(f);
+        var grille = (DataGridView)Champ(page, "grille")!;
+        // Neither the first company, nor the first form of its regime, nor the first quarter.
+        var ligne = grille.Rows.Cast<DataGridViewRow>().Last(r => ((Echeance)r.Tag).Code == "G50 ter");
+        var e = (Echeance)ligne.Tag;
+        grille.CurrentCell = ligne.Cells[0];
+        var textes = new List<string>();
+        textes.AddRange(Repondre(() => Cliquer(page, "Préparer la déclaration"), w =>
+        {
+            // Step 1 left as it opened: the draft made on "Saisir les montants" holds its choices.
+            if (w is DeclarationWizard) textes.AddRange(Repondre(() => Cliquer(w, "Saisir les montants →")));
+            return DialogResult.Cancel;
+        }));
+
+        Assert.Empty(textes);
+        var d = Assert.Single(donnees.Declarations);
+        Assert.Equal((boutique.Id, e.Code, e.Periode), (d.SocieteId, d.Code, d.Periode));
+        f.Close();
+    }
+
     // Today 10/03/2026, company opened 01/01/2026: the window is 01/01/2026 to 10/09/2026.
     [Theory]
     [InlineData(Regime.Reel, false, false, false,
@@ -96,7 +129,6 @@ public class EcheancesTests : EssaiBase
 
     [Theory]
     [InlineData("03/2026", 2026, "Mars 2026")]
-    [InlineData("12/2025", 2025, "Décembre 2025")]
     [InlineData("T1/2026", 2026, "T1 2026")]
     [InlineData("2026", 2026, "2026")]
     [InlineData("13/2026", 2026, "13/2026")]

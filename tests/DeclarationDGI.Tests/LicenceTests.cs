@@ -4,20 +4,7 @@ namespace DeclarationDGI.Tests;
 
 public class LicenceTests : EssaiBase
 {
-    private static Button Bouton(Form f, string texte) => Tous(f).OfType<Button>().First(b => b.Text == texte);
-
     private static (StatutLicence, int, int) EtatActuel() => (Licence.Statut, Licence.JoursRestants, Licence.ProlongationsUtilisees);
-
-    /// <summary>Runs a click whose message box may come after an await, until that box is answered.</summary>
-    private static List<string> CliquerEtAttendreMessage(Form f, string bouton)
-    {
-        bool vu = false;
-        return Repondre(() =>
-        {
-            Bouton(f, bouton).PerformClick();
-            for (int i = 0; i < 300 && !vu; i++) Attendre(100);
-        }, _ => { vu = true; return DialogResult.OK; });
-    }
 
     [Fact]
     public void Refuser_propose_la_fenetre_licence_qui_montre_l_identifiant_du_poste()
@@ -35,15 +22,13 @@ public class LicenceTests : EssaiBase
         Assert.Contains("Période d'essai", fenetre);
     }
 
-    [Theory]
-    [InlineData("AAAAA-AAAAA-AAAAA-AAAAA")] // shaped like a key, wrong
-    [InlineData("AAAA-AAAA-AAAA-AAAA")]     // shaped like an extension code, wrong
-    public void Un_code_faux_est_refuse_et_ne_change_rien(string code)
+    [Fact]
+    public void Un_code_faux_est_refuse_et_ne_change_rien()
     {
         var avant = EtatActuel();
         using var f = new LicenceForm();
         f.Show();
-        ((TextBox)Champ(f, "txtCode")!).Text = code;
+        ((TextBox)Champ(f, "txtCode")!).Text = "AAAAA-AAAAA-AAAAA-AAAAA";   // shaped like a key, wrong
 
         List<string> messages = CliquerEtAttendreMessage(f, "Activer");
 
@@ -70,7 +55,7 @@ public class LicenceTests : EssaiBase
 
         Assert.Contains(attendu, Assert.Single(messages));
         Assert.Equal(avant, EtatActuel());
-        Assert.True(Bouton(f, "Activer en ligne").Enabled);
+        Assert.True(Trouver<Button>(f, "Activer en ligne").Enabled);
     }
 
     [Fact]

@@ -4,10 +4,6 @@ namespace DeclarationDGI.Tests;
 
 public class MenusTests : EssaiBase
 {
-    static ToolStripMenuItem Entree(MainForm f, string menu, string texte) =>
-        f.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().First(m => m.Text == menu)
-            .DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith(texte));
-
     [Fact]
     public void Ctrl_1_a_Ctrl_8_menent_aux_huit_pages()
     {

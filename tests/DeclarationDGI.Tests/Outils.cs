@@ -78,10 +78,27 @@ public abstract class EssaiBase
     protected static IEnumerable<Control> Tous(Control c) =>
         c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Tous(x)));
 
+    /// <summary>The control whose text is <paramref name="texte"/>, else the first whose text holds it.</summary>
     protected static T Trouver<T>(Control c, string texte) where T : Control =>
-        Tous(c).OfType<T>().First(x => x.Text.Trim().Contains(texte));
+        Tous(c).OfType<T>().Where(x => x.Text.Trim().Contains(texte)).OrderBy(x => x.Text.Trim() == texte ? 0 : 1).First();
 
     protected static void Cliquer(Control c, string texte) => Trouver<Button>(c, texte).PerformClick();
+
+    /// <summary>Clicks a button whose message box may come after an await; returns once that box is answered.</summary>
+    protected static List<string> CliquerEtAttendreMessage(Control c, string bouton)
+    {
+        bool vu = false;
+        return Repondre(() =>
+        {
+            Cliquer(c, bouton);
+            for (int i = 0; i < 300 && !vu; i++) Attendre(100);
+        }, _ => { vu = true; return DialogResult.OK; });
+    }
+
+    /// <summary>The entry of the main window's menu <paramref name="menu"/> whose text starts with <paramref name="texte"/>.</summary>
+    protected static ToolStripMenuItem Entree(MainForm f, string menu, string texte) =>
+        f.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().First(m => m.Text == menu)
+            .DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith(texte));
 
     /// <summary>Lets the windows handle their pending messages.</summary>
     protected static void Attendre(int ms = 100)

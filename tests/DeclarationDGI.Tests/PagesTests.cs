@@ -85,12 +85,7 @@ public class PagesTests : EssaiBase
         if (Directory.Exists(DataStore.DossierFormulaires)) Directory.Delete(DataStore.DossierFormulaires, true);
         var (f, page) = Ouvrir(DonneesNeuves(), "Documents");
 
-        bool vu = false;
-        var messages = Repondre(() =>
-        {
-            Cliquer(page, "Récolter les PDF");
-            for (int i = 0; i < 300 && !vu; i++) Attendre(100);
-        }, _ => { vu = true; return DialogResult.OK; });
+        var messages = CliquerEtAttendreMessage(page, "Récolter les PDF");
 
         // The stand-in holds the three forms the program fills; the others are reported.
         Assert.Contains("3 PDF téléchargé(s) depuis https://updates.example/declaration/files.", Assert.Single(messages));

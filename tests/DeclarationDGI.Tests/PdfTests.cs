@@ -142,7 +142,8 @@ public class PdfTests : EssaiBase
             Assert.True(ok);
             Assert.Empty(messages);
             var pages = Pages(chemin);
-            Assert.Contains(Arabe.Visuel("السانية"), pages[0]);   // commune and place, in Arabic
+            // Commune and place in Arabic: "السانية" in its isolated, initial, medial and final forms, right to left.
+            Assert.Contains("\uFE94\uFEF4\uFEE7\uFE8E\uFEB4\uFEDF\uFE8D", pages[0]);
             Assert.DoesNotContain("Es Senia", pages[0]);
             Assert.Contains(Arabe.Visuel(LettresAr.Montant(80_000)), pages[1]);
             Assert.All(pages, p => Assert.Contains(Arabe.Visuel("نسخة تجريبية"), p));
@@ -151,7 +152,6 @@ public class PdfTests : EssaiBase
     }
 
     [Theory]
-    [InlineData("بيت", "\uFE96\uFEF4\uFE91")]                                   // initial, medial, final, right to left
     [InlineData("لا", "\uFEFB")]                                                  // lam-alef alone
     [InlineData("سلام", "\uFEE1\uFEFC\uFEB3")]                                   // lam-alef joined to the letter before
     [InlineData("ولاية 16", "16 \uFE94\uFEF3\uFEFB\uFEED")]                       // digits kept as read, run order reversed

@@ -41,10 +41,6 @@ public class ProtectionTests : EssaiBase
         return f;
     }
 
-    static void Menu(MainForm f, string texte) =>
-        f.MainMenuStrip.Items.OfType<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>())
-            .First(i => i.Text == texte).PerformClick();
-
     /// <summary>Drives the dialog of type <typeparamref name="T"/> with <paramref name="remplir"/>;
     /// every message box is answered with OK.</summary>
     static List<string> Repondre<T>(Action action, Action<T> remplir) where T : Form =>
@@ -64,7 +60,7 @@ public class ProtectionTests : EssaiBase
         using var f = new MainForm(d);
         f.Show(); Attendre();
 
-        var textes = Repondre<PremierLancementForm>(() => Menu(f, "Protéger l'application par mot de passe…"),
+        var textes = Repondre<PremierLancementForm>(Entree(f, "&Fichier", "Protéger l'application par mot de passe…").PerformClick,
             f => Saisir(f, "Amina Benali", " amina ", Mdp, Mdp));
 
         Assert.Contains("Protection activée", Assert.Single(textes));
@@ -89,7 +85,7 @@ public class ProtectionTests : EssaiBase
         using var f = new MainForm(d);
         f.Show(); Attendre();
 
-        var textes = Repondre<PremierLancementForm>(() => Menu(f, "Protéger l'application par mot de passe…"), dlg =>
+        var textes = Repondre<PremierLancementForm>(Entree(f, "&Fichier", "Protéger l'application par mot de passe…").PerformClick, dlg =>
         {
             Saisir(dlg, nom, login, mdp, mdp2);
             dlg.DialogResult = DialogResult.Cancel;
@@ -150,7 +146,7 @@ public class ProtectionTests : EssaiBase
     {
         using var f = Connecter();
 
-        var textes = Repondre<MotDePasseForm>(() => Menu(f, "Changer mon mot de passe…"),
+        var textes = Repondre<MotDePasseForm>(Entree(f, "&Fichier", "Changer mon mot de passe…").PerformClick,
             f => { Saisir(f, "Mauvais123", Nouveau, Nouveau); Saisir(f, Mdp, Nouveau, Nouveau); });
 
         Assert.Equal(2, textes.Count);
@@ -166,7 +162,7 @@ public class ProtectionTests : EssaiBase
     {
         using var f = Connecter();
 
-        var textes = Repondre<ConfirmerMotDePasseForm>(() => Menu(f, "Désactiver la protection par mot de passe…"),
+        var textes = Repondre<ConfirmerMotDePasseForm>(Entree(f, "&Fichier", "Désactiver la protection par mot de passe…").PerformClick,
             f => { Saisir(f, "Mauvais123"); Saisir(f, Mdp); });
 
         Assert.Equal(2, textes.Count);

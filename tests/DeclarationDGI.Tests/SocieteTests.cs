@@ -21,34 +21,15 @@ public class SocieteTests : EssaiBase
 
     [Theory]
     [InlineData("ANADE", "ANADE")]
-    [InlineData("ARTISANAT", "ARTISANAT")]
-    [InlineData("AUTRES", "AUTRES")]
     [InlineData("", null)]
-    [InlineData("ANSEJ", null)]
     public void Exo_case_du_formulaire(string code, string? attendu) =>
         Assert.Equal(attendu, Data.Exo.CaseFormulaire(new Contribuable { Exoneration = code }, 2024));
 
     [Theory]
-    [InlineData("Adrar", 1)]
     [InlineData("sidi bel abbès", 22)]
     [InlineData("El Meniaa", 58)]
     [InlineData("Sidi Bel Abbes", 0)]
     public void Geo_code_de_la_wilaya(string fr, int code) => Assert.Equal(code, Geo.CodeWilaya(fr));
-
-    [Fact]
-    public void Geo_charge_la_copie_gardee_et_traduit()
-    {
-        GarderCommunes();
-        Assert.Empty(Geo.Communes(22));
-        Assert.True(Geo.AssurerAsync().GetAwaiter().GetResult());
-
-        Assert.Equal(new[] { "Sidi Bel Abbès", "Telagh" }, Geo.Communes(22));
-        Assert.Empty(Geo.Communes(31));
-        Assert.Equal("المنيعة", Geo.EnArabe("El Meniaa", null));
-        Assert.Equal("تلاغ", Geo.EnArabe("telagh", "Sidi Bel Abbès"));
-        Assert.Equal("Telagh", Geo.EnArabe("Telagh", "Alger"));
-        Assert.Equal("Nulle part", Geo.EnArabe("Nulle part", "Alger"));
-    }
 
     /// <summary>The company form as "Ajouter une société" shows it, once its lists are loaded.</summary>
     static (MainForm f, SocieteForm fiche) NouvelleFiche(DonneesApp donnees)

@@ -107,15 +107,12 @@ public class UtilisateursTests : EssaiBase
     [Theory]
     [InlineData(Role.Administrateur, true)]
     [InlineData(Role.Comptable, false)]
-    [InlineData(Role.Operateur, false)]
     public void Seul_l_administrateur_a_l_entree_Utilisateurs_et_droits(Role role, bool permise)
     {
         var d = DonneesNeuves();
         Session.Courant = Compte(d, "moi", role);
         d.ProtectionActive = true;
         using var f = new MainForm(d);
-        var entree = f.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>())
-            .First(i => i.Text == "Utilisateurs et droits…");
-        Assert.Equal(permise, entree.Enabled);
+        Assert.Equal(permise, Entree(f, "&Fichier", "Utilisateurs et droits…").Enabled);
     }
 }

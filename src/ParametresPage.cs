@@ -56,7 +56,7 @@ public class ParametresPage : Page
         sauvegardes.Height = carte.Height - 142;
         carte.Controls.Add(sauvegardes);
         var sauver = new BoutonRond("Sauvegarder maintenant") { Width = 176, Location = new Point(20, carte.Height - 62) };
-        sauver.Click += (s, e) => SauvegarderMaintenant();
+        sauver.Click += (s, e) => { App.SauvegarderMaintenant(); ListerSauvegardes(); };
         var restaurer = new BoutonRond("Restaurer la sélection…") { Width = 176, Location = new Point(204, carte.Height - 62) };
         restaurer.Click += (s, e) => Restaurer();
         carte.Controls.Add(sauver);
@@ -108,18 +108,8 @@ public class ParametresPage : Page
             "Paramètres", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
-    private void SauvegarderMaintenant()
-    {
-        if (!Droits.SauvegarderManuel) { Droits.Refuser(); return; }
-        App.Enregistrer();
-        DataStore.SauvegarderMaintenant("manuel");
-        ListerSauvegardes();
-        Loc.Box("Sauvegarde créée dans le dossier Sauvegardes.", "Sauvegarde");
-    }
-
     private void Restaurer()
     {
-        if (!Droits.Restaurer) { Droits.Refuser(); return; }
         if (sauvegardes.CurrentRow?.Tag is not FileInfo f) { Loc.Box("Sélectionnez une sauvegarde.", "Restaurer"); return; }
         if (Loc.Box($"Restaurer « {f.Name} » ?\n\nL'état actuel est sauvegardé avant restauration, puis l'application redémarre.",
             "Restaurer", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;

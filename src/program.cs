@@ -369,6 +369,9 @@ public class MainForm : FormBase
         return Image.FromStream(copie);
     }
 
+    /// <summary>Saves, then copies the database into Sauvegardes (Fichier menu and Paramètres page).</summary>
+    public void SauvegarderMaintenant() { Enregistrer(); DataStore.SauvegarderMaintenant("manuel"); Loc.Box("Sauvegarde créée dans le dossier Sauvegardes.", "Sauvegarde"); }
+
     private MenuStrip ConstruireMenu()
     {
         var menu = new MenuStrip { Dock = DockStyle.Top, Font = Theme.F(9.5f), BackColor = Color.White, RenderMode = ToolStripRenderMode.System };
@@ -380,7 +383,7 @@ public class MainForm : FormBase
         fichier.DropDownItems.Add(Item("Nouvelle déclaration…", () => NouvelleDeclaration(), Keys.Control | Keys.D));
         fichier.DropDownItems.Add(new ToolStripSeparator());
         fichier.DropDownItems.Add(Item("Enregistrer", () => Enregistrer(), Keys.Control | Keys.S));
-        var sauver = Item("Sauvegarder maintenant", () => { Enregistrer(); DataStore.SauvegarderMaintenant("manuel"); Loc.Box("Sauvegarde créée dans le dossier Sauvegardes.", "Sauvegarde"); });
+        var sauver = Item("Sauvegarder maintenant", SauvegarderMaintenant);
         sauver.Enabled = Droits.SauvegarderManuel;
         fichier.DropDownItems.Add(sauver);
         var restaurer = Item("Restaurer une sauvegarde…", () => Aller("Paramètres"), Keys.None);

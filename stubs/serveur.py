@@ -45,13 +45,12 @@ class Gestion(http.server.BaseHTTPRequestHandler):
             self.wfile.write(corps)
 
     def do_GET(self):
-        chemin = self.path.split("?")[0]
-        if chemin == "/fiscal/version.json":
+        if self.path == "/fiscal/version.json":
             return self.repondre(200, MANIFESTE)
-        if chemin == f"/fiscal/{NOM_ARCHIVE}":
+        if self.path == f"/fiscal/{NOM_ARCHIVE}":
             return self.repondre(200, ARCHIVE, "application/zip")
-        if chemin.startswith("/declaration/files/"):
-            nom = os.path.basename(chemin)
+        if self.path.startswith("/declaration/files/"):
+            nom = os.path.basename(self.path)
             # Forms come from the program's own Formulaires/, the communes sample from stubs/.
             fichier = os.path.join(ICI if nom == "communes.json" else FORMULAIRES, nom)
             if nom and os.path.isfile(fichier):
@@ -61,13 +60,8 @@ class Gestion(http.server.BaseHTTPRequestHandler):
         self.repondre(404, b'{"Erreur": "introuvable"}')
 
     def do_POST(self):
-        # The request body is read and not used.
-        if self.headers.get("Transfer-Encoding", "").lower() == "chunked":
-            while (n := int(self.rfile.readline().split(b";")[0], 16)) > 0:
-                self.rfile.read(n + 2)
-            self.rfile.readline()
-        else:
-            self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        # The request body (the program's posts carry a Content-Length) is read and not used.
+        self.rfile.read(int(self.headers.get("Content-Length") or 0))
         if self.path == "/licence/activation":
             # No licence is ever prepared for a machine here.
             return self.repondre(200, b'{"Cle": ""}')

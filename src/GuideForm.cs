@@ -321,6 +321,8 @@ namespace DeclarationDGI
             // Fills the list and selects the requested section, or the first one when section is
             // null or not found.
             Filtrer(section);
+            // The title and the search placeholder follow the language; the sections have no pairs.
+            Loc.Appliquer(this);
         }
 
         private void Filtrer(string section)
@@ -340,7 +342,7 @@ namespace DeclarationDGI
 
             // With no match the list is left empty and the method returns before any selection is
             // made. The message replaces whatever section was displayed.
-            if (toc.Items.Count == 0) { txt.Clear(); txt.Text = "Aucun résultat."; return; }
+            if (toc.Items.Count == 0) { txt.Clear(); txt.Text = Loc.T("Aucun résultat."); return; }
             // The section argument must equal a title exactly, with the same case and accents,
             // since this is an ordinal == comparison. FindIndex returns -1 when the title is
             // unknown or the current search has filtered it out, and the next line then falls back

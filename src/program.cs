@@ -612,6 +612,8 @@ public class MainForm : FormBase
         // so they must not be disposed here.
         contenu.Controls.Clear();
         contenu.Controls.Add(page);
+        // The cleared page may have held the focus: the frame takes it, so shortcuts still reach the window.
+        contenu.Focus();
         _courante = nom;
         foreach (var (k, b) in _nav)
         {

@@ -21,6 +21,28 @@ public class MenusTests : EssaiBase
     }
 
     [Fact]
+    public void Apres_un_changement_de_page_le_raccourci_suivant_atteint_encore_la_fenetre()
+    {
+        using var f = new MainForm(DonneesNeuves());
+        f.Show();
+        Attendre();
+        var touche = typeof(Form).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var vu = new List<bool> { f.ContainsFocus };
+        touche.Invoke(f, [Message.Create(f.Handle, 0x100, IntPtr.Zero, IntPtr.Zero), Keys.Control | Keys.D2]);
+        Attendre();
+        // Keys go to the focused control and up its parents: the focus must stay in the window.
+        vu.Add(f.ContainsFocus);
+        touche.Invoke(f, [Message.Create(f.Handle, 0x100, IntPtr.Zero, IntPtr.Zero), Keys.Control | Keys.N]);
+        Attendre();
+        vu.Add(f.ContainsFocus);
+        Cliquer(Contenu(f), "Annuler");
+        Attendre();
+        vu.Add(f.ContainsFocus);
+        Assert.Equal(new[] { true, true, true, true }, vu);
+        f.Close();
+    }
+
+    [Fact]
     public void Dossier_des_donnees_page_DGI_et_a_propos()
     {
         using var f = new MainForm(DonneesNeuves());
@@ -56,5 +78,28 @@ public class MenusTests : EssaiBase
             "Bienvenue | Bienvenue", "Raccourcis clavier | Raccourcis clavier", "Dépannage | Dépannage",
             "Démarrer en 5 minutes, Mes sociétés, Raccourcis clavier", "0 | Aucun résultat.",
         }, vu);
+    }
+
+    [Fact]
+    public void Le_guide_en_arabe_traduit_son_titre_sa_recherche_et_son_message_vide()
+    {
+        Loc.Definir(true);
+        try
+        {
+            using var f = new MainForm(DonneesNeuves());
+            var vu = new List<string>();
+            Repondre(Entree(f, "&Aide", "Guide utilisateur").PerformClick, g =>
+            {
+                var recherche = (TextBox)Champ(g, "recherche")!;
+                vu.Add(g.Text);
+                // The placeholder is kept by the program's net48 stand-in for TextBox.PlaceholderText.
+                vu.Add((string)typeof(MainForm).Assembly.GetType("DeclarationDGI.Compatibilite")!.GetMethod("get_PlaceholderText")!.Invoke(null, [recherche])!);
+                recherche.Text = "xyzzy";
+                vu.Add(((RichTextBox)Champ(g, "txt")!).Text);
+                return DialogResult.Cancel;
+            });
+            Assert.Equal(new[] { "دليل المستخدم — DigiFiscal", "البحث في الدليل…", "لا توجد نتائج." }, vu);
+        }
+        finally { Loc.Definir(false); }
     }
 }

@@ -911,7 +911,12 @@ public class MainForm : FormBase
 
     public static void Ouvrir(string cible)
     {
-        try { Process.Start(new ProcessStartInfo(cible) { UseShellExecute = true }); }
+        try
+        {
+            try { Process.Start(new ProcessStartInfo(cible) { UseShellExecute = true }); }
+            // Mono starts the target itself instead of handing it to the desktop: xdg-open does.
+            catch when (Environment.OSVersion.Platform == PlatformID.Unix) { Process.Start(new ProcessStartInfo("xdg-open", "\"" + cible + "\"") { UseShellExecute = false }); }
+        }
         catch (Exception ex) { Loc.Box(ex.Message, "Ouverture impossible", MessageBoxButtons.OK, MessageBoxIcon.None); }
     }
 

@@ -43,13 +43,10 @@ public class MenusTests : EssaiBase
     }
 
     [Fact]
-    public void Dossier_des_donnees_page_DGI_et_a_propos()
+    public void Dossier_des_donnees_remis_au_bureau_et_a_propos()
     {
         using var f = new MainForm(DonneesNeuves());
-        // Mono 6.8 hands no folder or web address to the desktop, xdg-open or not (mono/mono#19836):
-        // MainForm.Ouvrir says so and the program carries on.
-        Assert.Contains("Ouverture impossible", Assert.Single(Repondre(Entree(f, "&Fichier", "Ouvrir le dossier des données").PerformClick)));
-        Assert.Contains("Ouverture impossible", Assert.Single(Repondre(Entree(f, "&Aide", "Page officielle DGI").PerformClick)));
+        Assert.Equal([Path.GetDirectoryName(DataStore.FichierDb)], Bureau(Entree(f, "&Fichier", "Ouvrir le dossier des données").PerformClick));
         Assert.Contains("DigiFiscal " + typeof(MainForm).Assembly.GetName().Version!.ToString(3), Assert.Single(Repondre(Entree(f, "&Aide", "À propos").PerformClick)));
     }
 

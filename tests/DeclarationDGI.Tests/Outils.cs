@@ -100,6 +100,31 @@ public abstract class EssaiBase
         f.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().First(m => m.Text == menu)
             .DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith(texte));
 
+    /// <summary>
+    /// What the program hands to the desktop while <paramref name="action"/> runs (an xdg-open put
+    /// first on PATH writes down its argument), then the texts of the message boxes met.
+    /// </summary>
+    protected static List<string> Bureau(Action action)
+    {
+        string dossier = Path.Combine(Racine, "bureau"), journal = Path.Combine(dossier, "ouverts.txt"), chemin = Environment.GetEnvironmentVariable("PATH")!;
+        Directory.CreateDirectory(dossier);
+        File.Delete(journal);
+        File.WriteAllText(Path.Combine(dossier, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{journal}'\n");
+        Process.Start("chmod", $"+x '{Path.Combine(dossier, "xdg-open")}'")!.WaitForExit();
+        Environment.SetEnvironmentVariable("PATH", dossier + ":" + chemin);
+        try
+        {
+            var messages = Repondre(() =>
+            {
+                action();
+                for (int i = 0; i < 100 && !File.Exists(journal); i++) Attendre(100);
+                Attendre(300);
+            });
+            return (File.Exists(journal) ? File.ReadAllLines(journal) : []).Concat(messages).ToList();
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", chemin); }
+    }
+
     /// <summary>Lets the windows handle their pending messages.</summary>
     protected static void Attendre(int ms = 100)
     {

@@ -130,6 +130,18 @@ public class PdfTests : EssaiBase
     }
 
     [Fact]
+    public void Previsualiser_remet_au_bureau_le_G12_rempli_du_dossier_temporaire()
+    {
+        var (f, d) = Preparer("G12");
+        string apercu = Path.Combine(Path.GetTempPath(), "apercu_G12.pdf");
+        File.Delete(apercu);
+        // What the wizard's "Prévisualiser le PDF" runs.
+        Assert.Equal([apercu], Bureau(() => f.ApercuPdf(d)));
+        f.Dispose();
+        Assert.Contains("SARL ESSAI PDF", Pages(apercu)[0]);
+    }
+
+    [Fact]
     public void G12_en_arabe_porte_l_en_tete_et_les_lettres_en_arabe()
     {
         Loc.Definir(true);
@@ -174,7 +186,7 @@ public class PdfTests : EssaiBase
     }
 
     [Fact]
-    public void Positionnement_liste_les_champs_sans_images_et_le_decalage_enregistre_passe_dans_le_pdf()
+    public void Positionnement_liste_les_champs_sur_la_page_et_le_decalage_enregistre_passe_dans_le_pdf()
     {
         var (f, d) = Preparer("G12");
         double avant = Lus(Generer(f, d).chemin)[0].First(t => t.Texte == "SARL ESSAI PDF").X;
@@ -184,7 +196,7 @@ public class PdfTests : EssaiBase
             Attendre();
             var grille = (DataGridView)Champ(pos, "grille")!;
             List<string> Cles() => grille.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Tag).ToList();
-            Assert.Null(((ApercuPage)Champ(pos, "apercu")!).Fond);   // no page images: the fields stay movable
+            Assert.Equal(910, ((ApercuPage)Champ(pos, "apercu")!).Fond!.Width);   // the page picture behind the fields
             ((ComboBox)Champ(pos, "cboForme")!).SelectedIndex = 1;
             Assert.Contains("@B_NOM", Cles());
             Assert.Contains("@P2_R0_IFU", Cles());

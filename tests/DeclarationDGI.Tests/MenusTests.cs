@@ -4,17 +4,20 @@ namespace DeclarationDGI.Tests;
 
 public class MenusTests : EssaiBase
 {
+    /// <summary>A key press reaches the menu's shortcuts through the form's ProcessCmdKey.</summary>
+    static bool Touche(MainForm f, Keys touche) =>
+        (bool)typeof(Form).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(f, [Message.Create(f.Handle, 0x100, IntPtr.Zero, IntPtr.Zero), touche])!;
+
     [Fact]
     public void Ctrl_1_a_Ctrl_8_menent_aux_huit_pages()
     {
         using var f = new MainForm(DonneesNeuves());
         f.Show();
-        // A key press reaches the menu's shortcuts through the form's ProcessCmdKey.
-        var touche = typeof(Form).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance)!;
         var pages = new[] { "Vue générale", "Mes sociétés", "Déclarations", "Paiements", "Échéances", "Documents", "Simulateurs", "Paramètres" };
         for (int i = 7; i >= 0; i--)
         {
-            Assert.True((bool)touche.Invoke(f, [Message.Create(f.Handle, 0x100, IntPtr.Zero, IntPtr.Zero), Keys.Control | (Keys.D1 + i)])!);
+            Assert.True(Touche(f, Keys.Control | (Keys.D1 + i)));
             Assert.Equal(pages[i], Champ(f, "_courante"));
         }
         f.Close();
@@ -26,13 +29,12 @@ public class MenusTests : EssaiBase
         using var f = new MainForm(DonneesNeuves());
         f.Show();
         Attendre();
-        var touche = typeof(Form).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance)!;
         var vu = new List<bool> { f.ContainsFocus };
-        touche.Invoke(f, [Message.Create(f.Handle, 0x100, IntPtr.Zero, IntPtr.Zero), Keys.Control | Keys.D2]);
+        Touche(f, Keys.Control | Keys.D2);
         Attendre();
         // Keys go to the focused control and up its parents: the focus must stay in the window.
         vu.Add(f.ContainsFocus);
-        touche.Invoke(f, [Message.Create(f.Handle, 0x100, IntPtr.Zero, IntPtr.Zero), Keys.Control | Keys.N]);
+        Touche(f, Keys.Control | Keys.N);
         Attendre();
         vu.Add(f.ContainsFocus);
         Cliquer(Contenu(f), "Annuler");

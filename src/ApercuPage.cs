@@ -159,7 +159,7 @@ public class ApercuPage : Control
             }
             // The clip is saved and restored so that clipping to this box does not cut off the
             // boxes drawn after it.
-            var ecart = g.Clip;
+            using var ecart = g.Clip;
             g.SetClip(r, CombineMode.Intersect);   // le texte ré-ancré ne peut pas fuir de l'écart (D5)
             g.DrawString(c.Texte, font, Brushes.Black, rc, fmt);
             g.Clip = ecart;

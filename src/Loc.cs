@@ -71,8 +71,9 @@ public static class Loc
                 {
                     // Each placeholder becomes a lazy named group "g" + digit that needs at least
                     // one character. For example, "IFU estimé : {0} DA" gives ^IFU\ estimé\ :\
-                    // (?<g0>.+?)\ DA$.
-                    motif.Append("(?<g").Append(fr[i + 1]).Append(">.+?)");
+                    // (?<g0>.+?)\ DA$. One glued to a letter ("T{0}", "v{0}") starts with a digit,
+                    // so a name such as "Tassili Travaux" is no quarter.
+                    motif.Append("(?<g").Append(fr[i + 1]).Append(i > 0 && char.IsLetter(fr[i - 1]) ? @">\d.*?)" : ">.+?)");
                     i += 2;
                 }
                 else

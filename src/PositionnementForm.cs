@@ -27,6 +27,8 @@ public class PositionnementForm : FormBase
     /// <summary>cle (sans préfixe formulaire) → index de ligne de la grille.</summary>
     private readonly Dictionary<string, int> _ligneDe = new();
     private Dictionary<string, double[]> _dec = new();
+    /// <summary>Copie de travail des décalages de tous les formulaires, remise aux paramètres par « Enregistrer ».</summary>
+    private readonly Dictionary<string, double[]> _decalages;
     private string? _code;
     private bool _chargement;
     private bool _sync;
@@ -91,9 +93,9 @@ public class PositionnementForm : FormBase
         grille.RowHeadersVisible = false;
         grille.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
         grille.MultiSelect = true;
-        grille.Columns.Add(new DataGridViewTextBoxColumn { Name = "champ", HeaderText = "Champ", ReadOnly = true, AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill });
-        grille.Columns.Add(new DataGridViewTextBoxColumn { Name = "x", HeaderText = "X (pt)", Width = 62 });
-        grille.Columns.Add(new DataGridViewTextBoxColumn { Name = "y", HeaderText = "Y (pt)", Width = 62 });
+        grille.Columns.Add(new DataGridViewTextBoxColumn { Name = "champ", HeaderText = "Champ", ReadOnly = true, AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, SortMode = DataGridViewColumnSortMode.NotSortable });
+        grille.Columns.Add(new DataGridViewTextBoxColumn { Name = "x", HeaderText = "X (pt)", Width = 62, SortMode = DataGridViewColumnSortMode.NotSortable });
+        grille.Columns.Add(new DataGridViewTextBoxColumn { Name = "y", HeaderText = "Y (pt)", Width = 62, SortMode = DataGridViewColumnSortMode.NotSortable });
         grille.Columns[1].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
         grille.Columns[2].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
         grille.CellEndEdit += (s, e) => ValiderCellule(e.RowIndex, e.ColumnIndex);
@@ -105,7 +107,7 @@ public class PositionnementForm : FormBase
         var pied = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 62, Padding = new Padding(12, 10, 12, 0), FlowDirection = FlowDirection.RightToLeft };
         var btnOk = new BoutonRond("Enregistrer", true) { Width = 150 };
         // The shifts are stored before the settings are saved.
-        btnOk.Click += (s, e) => { Memoriser(); _app.Data.Parametres.MontantsAGauche = chkGauche.Checked; _app.Enregistrer(); DialogResult = DialogResult.OK; };
+        btnOk.Click += (s, e) => { Memoriser(); _app.Data.Parametres.DecalagesPdf = _decalages; _app.Data.Parametres.MontantsAGauche = chkGauche.Checked; _app.Enregistrer(); DialogResult = DialogResult.OK; };
         var btnAnnuler = new BoutonRond("Annuler") { Width = 120 };
         btnAnnuler.Click += (s, e) => { DialogResult = DialogResult.Cancel; };
         var btnApercu = new BoutonRond("Aperçu PDF") { Width = 150 };
@@ -135,6 +137,7 @@ public class PositionnementForm : FormBase
 
         // The flag keeps the SelectedIndexChanged handler from calling Charger while the first
         // form is selected. Charger then runs exactly once, on the next line.
+        _decalages = new Dictionary<string, double[]>(_app.Data.Parametres.DecalagesPdf ?? new Dictionary<string, double[]>());
         _chargement = true;
         cboForme.SelectedIndex = 0;
         _chargement = false;
@@ -149,7 +152,7 @@ public class PositionnementForm : FormBase
     private void Memoriser()
     {
         if (_code == null) return;
-        var d = _app.Data.Parametres.DecalagesPdf ??= new Dictionary<string, double[]>();
+        var d = _decalages;
         string pref = Prefixe(_code);
         // All of this form's old keys are removed first, so a shift set back to zero vanishes
         // instead of keeping its old value. The prefix ends with "|", so "G12|" never matches keys
@@ -163,13 +166,13 @@ public class PositionnementForm : FormBase
     private void Charger(string? code)
     {
         if (string.IsNullOrEmpty(code)) return;
-        // The current form's shifts are written to the settings before _code and _dec are
+        // The current form's shifts are written to the working copy before _code and _dec are
         // replaced. Otherwise switching forms would lose them.
         Memoriser();
         _code = code;
         _dec = new Dictionary<string, double[]>();
         string pref = Prefixe(code);
-        foreach (var kv in (_app.Data.Parametres.DecalagesPdf ??= new Dictionary<string, double[]>()).Where(k => k.Key.StartsWith(pref, StringComparison.Ordinal)))
+        foreach (var kv in _decalages.Where(k => k.Key.StartsWith(pref, StringComparison.Ordinal)))
             _dec[kv.Key[pref.Length..]] = new[] { kv.Value[0], kv.Value[1] };
         // _dec was just rebuilt, so the preview must receive the new dictionary here.
         apercu.Dec = _dec;
@@ -220,7 +223,7 @@ public class PositionnementForm : FormBase
         int i = grille.Rows.Add(libelle, Fmt(d?[0] ?? 0), Fmt(d?[1] ?? 0));
         grille.Rows[i].Tag = cle;
         // Row indices are stored as rows are added. Rows are only ever cleared all at once in
-        // Charger.
+        // Charger, and the columns are not sortable, so the indices hold.
         _ligneDe[cle] = i;
         if (cle.StartsWith("*")) grille.Rows[i].DefaultCellStyle.Font = Theme.F(9.5f, FontStyle.Bold);
     }

@@ -212,12 +212,13 @@ public class SocieteForm : FormBase
         defilement.Controls.Add(centre);
 
         // Wilaya → communes
+        string wilayaListee = ValeurFr(cboWilaya);
         void MajCommunes(bool changement)
         {
             // Both values are read in French before the list is rebuilt, so the choice survives a
             // change of display language.
             string choix = ValeurFr(cboCommune);
-            string wFr = ValeurFr(cboWilaya);
+            string wFr = wilayaListee = ValeurFr(cboWilaya);
             cboCommune.Items.Clear();
             int code = Geo.CodeWilaya(wFr);
             var liste = code > 0 ? Geo.Communes(code) : new System.Collections.Generic.List<string>();
@@ -230,8 +231,8 @@ public class SocieteForm : FormBase
         }
         cboWilaya.SelectedIndexChanged += (_, _) => MajCommunes(true);
         // Typing a wilaya without picking an item raises no SelectedIndexChanged, so the communes
-        // are refreshed on leaving the field.
-        cboWilaya.Leave += (_, _) => MajCommunes(true); // édition libre si aucune wilaya retenue
+        // are refreshed on leaving the field, when it holds another wilaya than the one listed.
+        cboWilaya.Leave += (_, _) => { if (ValeurFr(cboWilaya) != wilayaListee) MajCommunes(true); }; // édition libre si aucune wilaya retenue
         Load += async (_, _) =>
         {
             bool ok = await Geo.AssurerAsync();

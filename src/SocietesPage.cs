@@ -74,6 +74,8 @@ namespace DeclarationDGI
             List<Echeance> ech = Echeances.Calculer(data, DateTime.Today);
 
             flow.SuspendLayout();
+            // The old cards are released: disposing removes them from the panel.
+            foreach (WF.Control c in flow.Controls.Cast<WF.Control>().ToList()) c.Dispose();
             flow.Controls.Clear();
             foreach (Contribuable s in data.Societes.Where(x => _voirArchives || !x.Cloturee))
             {

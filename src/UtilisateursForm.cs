@@ -21,7 +21,7 @@ public class UtilisateurEditForm : FormBase
         Text = nouveau ? "Nouvel utilisateur" : "Modifier — " + u.Login;
         // The dialog is shorter when editing because the password fields are never added in that
         // case.
-        ClientSize = new System.Drawing.Size(440, nouveau ? 450 : 300);
+        ClientSize = new System.Drawing.Size(440, nouveau ? 450 : 320);
         FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false; StartPosition = FormStartPosition.CenterParent;
         BackColor = System.Drawing.Color.White; Font = Theme.F(9.5f); ShowInTaskbar = false;
 

@@ -81,6 +81,8 @@ public class VueGeneralePage : Page
 
         // Layout is suspended while the whole list is rebuilt, then applied once.
         flow.SuspendLayout();
+        // The old labels and cards are released: disposing removes them from the panel.
+        foreach (Control c in flow.Controls.Cast<Control>().ToList()) c.Dispose();
         flow.Controls.Clear();
 
         flow.Controls.Add(new Label { Text = "Bonjour !", Font = Theme.F(16, FontStyle.Bold), AutoSize = true, Margin = new Padding(0, 0, 0, 2) });

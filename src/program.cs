@@ -609,7 +609,8 @@ public class MainForm : FormBase
             _pages[nom] = page;
         }
         // Clear only detaches the controls. Cached pages in _pages are reused on the next visit,
-        // so they must not be disposed here.
+        // so they must not be disposed here; a payment page or company form left open is released.
+        foreach (Control c in contenu.Controls.Cast<Control>().Except(_pages.Values).ToList()) c.Dispose();
         contenu.Controls.Clear();
         contenu.Controls.Add(page);
         // The cleared page may have held the focus: the frame takes it, so shortcuts still reach the window.
@@ -671,6 +672,8 @@ public class MainForm : FormBase
         int visibles = Math.Max(1, Math.Min(ns.Count, 6));
         var panel = new Panel { Size = new Size(TW, EN_TETE + visibles * (TH + MARGE) + MARGE), BackColor = Color.White };
         var drop = new ToolStripDropDown { AutoClose = true, Padding = Padding.Empty };
+        // Released once closed, after the click that closed it is over.
+        drop.Closed += (_, _) => BeginInvoke(new Action(drop.Dispose));
         // Couleurs uniformes du popup (sinon le ToolStrip peint sa propre bordure claire).
         drop.BackColor = Color.White;
         var flux = new FlowLayoutPanel
@@ -777,6 +780,7 @@ public class MainForm : FormBase
         f.TopLevel = false;
         f.FormBorderStyle = FormBorderStyle.None;
         f.Dock = DockStyle.Fill;
+        foreach (Control c in contenu.Controls.Cast<Control>().Except(_pages.Values).ToList()) c.Dispose();
         contenu.Controls.Clear();
         contenu.Controls.Add(f);
         f.Termine += ok =>

@@ -46,4 +46,12 @@ public class LangueTests : EssaiBase
         Loc.Charger();
         Assert.False(Loc.Ar);
     }
+
+    [Fact]
+    public void En_arabe_un_trimestre_se_traduit_mais_pas_un_nom_qui_commence_par_T()
+    {
+        Loc.Definir(true);
+        try { Assert.Equal(("الثلاثي 3 2025", "Tassili Travaux"), (Loc.T("T3 2025"), Loc.T("Tassili Travaux"))); }
+        finally { Loc.Definir(false); }
+    }
 }

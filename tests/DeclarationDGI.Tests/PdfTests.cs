@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using PdfSharp.Pdf;
@@ -213,5 +214,31 @@ public class PdfTests : EssaiBase
         double apres = Lus(Generer(f, d).chemin)[0].First(t => t.Texte == "SARL ESSAI PDF").X;
         f.Dispose();
         Assert.Equal(avant + 10, apres, 3);
+    }
+
+    [Fact]
+    public void Positionnement_une_grille_triee_suit_ses_champs_et_Annuler_ne_garde_rien()
+    {
+        var (f, _) = Preparer("G12");
+        using (var pos = new PositionnementForm(f))
+        {
+            pos.Show();
+            Attendre();
+            var grille = (DataGridView)Champ(pos, "grille")!;
+            // A click on the "Champ" header.
+            typeof(DataGridView).GetMethod("OnColumnHeaderMouseClick", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(grille, new object[] { new DataGridViewCellMouseEventArgs(0, -1, 5, 5, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)) });
+            var ligne = grille.Rows.Cast<DataGridViewRow>().First(r => (string)r.Tag == "@G12_NOM");
+            grille.ClearSelection();
+            ligne.Selected = true;
+            ((NumericUpDown)Champ(pos, "numPas")!).Value = 10;
+            Cliquer(pos, "▶");
+            Assert.Equal(new[] { "@G12_NOM" }, grille.Rows.Cast<DataGridViewRow>().Where(r => (string)r.Cells[1].Value != "0,0").Select(r => (string)r.Tag));
+            // Another form, then Annuler: the settings keep none of it.
+            ((ComboBox)Champ(pos, "cboForme")!).SelectedIndex = 1;
+            Cliquer(pos, "Annuler");
+        }
+        Assert.Empty(f.Data.Parametres.DecalagesPdf);
+        f.Dispose();
     }
 }

@@ -93,4 +93,28 @@ public class SocieteTests : EssaiBase
         Assert.Same(fiche, Contenu(f));
         f.Dispose();
     }
+
+    [Fact]
+    public void Quitter_la_wilaya_sans_la_changer_garde_la_commune_hors_liste()
+    {
+        var donnees = DonneesNeuves();
+        GarderCommunes();
+        var s = new Contribuable { Nom = "SARL Tell", Wilaya = "Sidi Bel Abbès", Commune = "Hai Essalam" };
+        donnees.Societes.Add(s);
+        using var f = new MainForm(donnees);
+        f.Show();
+        f.ModifierSociete(s);
+        Attendre(300);
+        var fiche = (SocieteForm)Contenu(f);
+        var wilaya = (ComboBox)Champ(fiche, "cboWilaya")!;
+        var commune = (ComboBox)Champ(fiche, "cboCommune")!;
+        void Quitter() => typeof(Control).GetMethod("OnLeave", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(wilaya, new object[] { EventArgs.Empty });
+
+        Quitter();
+        Assert.Equal("Hai Essalam", commune.Text);
+        // A wilaya typed in, then left, lists its communes and drops the other one.
+        wilaya.Text = "Alger";
+        Quitter();
+        Assert.Equal(("", "Bab El Oued"), (commune.Text, string.Join(",", commune.Items.Cast<object>())));
+    }
 }

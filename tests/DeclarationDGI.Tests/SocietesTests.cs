@@ -46,7 +46,9 @@ public class SocietesTests : EssaiBase
         string nom = atlas.Nom;
         Assert.True(atlas.Cloturee);
         Assert.DoesNotContain(Tous(Contenu(f)).OfType<Label>(), l => l.Text == nom);
+        var carte = Tous(Contenu(f)).OfType<CardPanel>().First();
         Trouver<CheckBox>(Contenu(f), "Afficher les sociétés archivées").Checked = true;
+        Assert.True(carte.IsDisposed);   // the refresh released the cards it replaced
         Clic(LienDe(f, nom, "Réactiver"));
         Assert.False(atlas.Cloturee);
         Assert.Null(atlas.DateCloture);

@@ -30,6 +30,10 @@ public class VueGeneraleTests : EssaiBase
         // One card per deadline not filed, six at most, in date order: title, company and date, state.
         Assert.Equal(ech.Where(e => e.Etat != "Déposée").Take(6).Select(e => $"{e.Libelle} | {e.Societe.Nom} · {e.Date:dd/MM/yyyy} | {e.Etat}"),
             Tous(page).OfType<Label>().Where(l => l.Text.Contains(" · ")).Select(l => string.Join(" | ", l.Parent.Controls.Cast<Control>().Select(c => c.Text))));
+        // A refresh releases what it replaces.
+        var ancien = Tous(page).OfType<Label>().First();
+        page.Rafraichir();
+        Assert.True(ancien.IsDisposed);
         f.Close();
     }
 }

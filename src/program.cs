@@ -672,8 +672,6 @@ public class MainForm : FormBase
         int visibles = Math.Max(1, Math.Min(ns.Count, 6));
         var panel = new Panel { Size = new Size(TW, EN_TETE + visibles * (TH + MARGE) + MARGE), BackColor = Color.White };
         var drop = new ToolStripDropDown { AutoClose = true, Padding = Padding.Empty };
-        // Released once closed, after the click that closed it is over.
-        drop.Closed += (_, _) => BeginInvoke(new Action(drop.Dispose));
         // Couleurs uniformes du popup (sinon le ToolStrip peint sa propre bordure claire).
         drop.BackColor = Color.White;
         var flux = new FlowLayoutPanel
@@ -728,6 +726,9 @@ public class MainForm : FormBase
         };
         panel.Controls.Add(flux);
         panel.Controls.Add(entete);
+        // Its cards are released once the popup is closed, after the click that closed it is over.
+        // The drop-down itself is kept: Mono's message loop may still reach it after a card's click.
+        drop.Closed += (_, _) => BeginInvoke(new Action(panel.Dispose));
         // The popup is no child of the form, so the form's translation never reaches it.
         Loc.Appliquer(panel);
         // AutoSize is off so the host keeps exactly the panel's computed size.

@@ -135,9 +135,9 @@ public class PositionnementForm : FormBase
             _fonds.Clear();
         };
 
+        _decalages = new Dictionary<string, double[]>(_app.Data.Parametres.DecalagesPdf ?? new Dictionary<string, double[]>());
         // The flag keeps the SelectedIndexChanged handler from calling Charger while the first
         // form is selected. Charger then runs exactly once, on the next line.
-        _decalages = new Dictionary<string, double[]>(_app.Data.Parametres.DecalagesPdf ?? new Dictionary<string, double[]>());
         _chargement = true;
         cboForme.SelectedIndex = 0;
         _chargement = false;

@@ -19,8 +19,8 @@ public class ChampApercu
 }
 
 /// <summary>
-/// Aperçu interactif (APER-1) : page rendue (images hors-ligne) + rectangles BD déplaçables à la souris.
-/// Les décalages sont en pt — mêmes unités que <c>decalageChamps</c> (P9-3 Phase A, mode Déclaration).
+/// Aperçu interactif : page rendue (images hors-ligne) + rectangles BD déplaçables à la souris.
+/// Les décalages sont en pt — mêmes unités que <c>Parametres.DecalagesPdf</c>.
 /// </summary>
 public class ApercuPage : Control
 {
@@ -30,7 +30,7 @@ public class ApercuPage : Control
     public int Page;
     public double Zoom = 1.0;
     public List<ChampApercu> Champs = new();
-    /// <summary>Décalages affichés, clés = "R16.J" ou "*P1" → [dx,dy].</summary>
+    /// <summary>Décalages affichés, clés = "@G12_NOM" (champ) ou "*P1" (page) → [dx,dy].</summary>
     public Dictionary<string, double[]> Dec = new();
     public HashSet<string> Selection = new();
     public event Action? Modifie;
@@ -123,7 +123,7 @@ public class ApercuPage : Control
                 g.FillRectangle(fill, r);
             using (var pen = new Pen(sel ? Color.FromArgb(234, 88, 12) : Color.FromArgb(37, 99, 235), sel ? 2 : 1))
                 g.DrawRectangle(pen, r.X, r.Y, r.Width, r.Height);
-            // texte borné à la zone, coupé à 1 px : ré-ancre dans l'écart comme le rendu PDF (P9)
+            // texte borné à la zone, coupé à 1 px : ré-ancre dans l'écart comme le rendu PDF
             float size = (float)(Math.Max(5, Math.Min(c.Taille, c.Base.Height - 1)) * e1);
             const float pad = 2f;
             float maxW = (float)(r.Width - 2 * pad * e1);
@@ -160,7 +160,7 @@ public class ApercuPage : Control
             // The clip is saved and restored so that clipping to this box does not cut off the
             // boxes drawn after it.
             using var ecart = g.Clip;
-            g.SetClip(r, CombineMode.Intersect);   // le texte ré-ancré ne peut pas fuir de l'écart (D5)
+            g.SetClip(r, CombineMode.Intersect);   // le texte ré-ancré ne peut pas fuir de l'écart
             g.DrawString(c.Texte, font, Brushes.Black, rc, fmt);
             g.Clip = ecart;
             fmt.Dispose();
@@ -229,10 +229,10 @@ public class ApercuPage : Control
         Capture = false;
     }
 
-    /// <summary>Clamp ±200 pt (P3-1) : hors limite, le rectangle tombe en dehors de la page.</summary>
+    /// <summary>Clamp ±200 pt : hors limite, le rectangle tombe en dehors de la page.</summary>
     private static double Limiter(double v) => Math.Max(-200, Math.Min(200, v));
 
-    /// <summary>Sans ça, les WinForms ne livrent pas les flèches/Suppr au contrôle (ré-audit 2 [B2]).</summary>
+    /// <summary>Sans ça, les WinForms ne livrent pas les flèches/Suppr au contrôle.</summary>
     protected override bool IsInputKey(Keys keyData)
     {
         var k = keyData & Keys.KeyCode;
@@ -244,7 +244,7 @@ public class ApercuPage : Control
     {
         base.OnKeyDown(e);
         if (Selection.Count == 0) return;
-        // Ctrl+flèche = fin (0,1 pt) pour le réglage au pixel (P3-4).
+        // Ctrl+flèche = fin (0,1 pt) pour le réglage au pixel.
         double pas = e.Control ? 0.1 : (e.Shift ? Pas * 4 : Pas);
         double dx = 0, dy = 0;
         switch (e.KeyCode)

@@ -84,7 +84,7 @@ CREATE INDEX IF NOT EXISTS ix_decl_societe ON declarations (societe_id, periode)
         Directory.CreateDirectory(Dossier);
         if (File.Exists(FichierCle))
             return Encoding.UTF8.GetString(Dechiffrer(File.ReadAllBytes(FichierCle)));
-        // 32 random bytes become 64 hex characters, and that text is the SQLCipher password. It is
+        // 32 random bytes become 64 hex characters, and that text is the SQLite3MC password. It is
         // DPAPI-protected for the current Windows user, so under another user Unprotect throws.
         var hex = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
         // cle.bin is generated only when absent. If it is deleted while donnees.db exists, a new
@@ -106,7 +106,7 @@ CREATE INDEX IF NOT EXISTS ix_decl_societe ON declarations (societe_id, periode)
 
     private static SqliteConnection Ouvrir(string chemin = null)
     {
-        // Init native de SQLCipher : différée ici, au premier accès RÉEL à la base, pour ne pas
+        // Init native de SQLite3MC : différée ici, au premier accès RÉEL à la base, pour ne pas
         // charger la bibliothèque native au simple démarrage de l'application.
         if (!_sqliteInit) { SQLitePCL.Batteries_V2.Init(); _sqliteInit = true; }
         Directory.CreateDirectory(Dossier);
@@ -146,7 +146,7 @@ CREATE INDEX IF NOT EXISTS ix_decl_societe ON declarations (societe_id, periode)
         DateTime.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture),
             CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var d) ? d : DateTime.Now;
 
-    /// <summary>Ajoute la colonne « prevu » aux lignes des données créées avant la Phase 2 (idempotent).</summary>
+    /// <summary>Ajoute la colonne « prevu » aux lignes des données antérieures (idempotent).</summary>
     private static void AjouterColonnePrevu(SqliteConnection c)
     {
         try

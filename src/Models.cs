@@ -120,8 +120,8 @@ public class LigneMontant
 }
 
 /// <summary>
-/// Déclaration fiscale d'une période (un mois). Chaque déclaration est rattachée à une
-/// société (Contribuable) et a son statut propre : Brouillon → Validee → Comptabilisee.
+/// Déclaration fiscale d'une période (mois, trimestre ou année). Chaque déclaration est rattachée à une
+/// société (Contribuable) et a son statut propre : Brouillon → Déposée → Payée.
 /// </summary>
 public class Declaration
 {
@@ -130,7 +130,7 @@ public class Declaration
     /// les barèmes peuvent être modifiés sans altérer rétroactivement les déclarations.</summary>
     public Parametres? Regles { get; set; }
     public string Code { get; set; } = "";          // référence officielle de la déclaration (prochain bordereau)
-    public string Periode { get; set; } = "";       // "MM/AAAA" — période redditionnelle du formulaire
+    public string Periode { get; set; } = "";       // "MM/AAAA", "Tn/AAAA" ou "AAAA" — période redditionnelle du formulaire
     /// <summary>
     /// Includes the time of day, unlike Contribuable.DateCreation.
     /// </summary>
@@ -143,7 +143,7 @@ public class Declaration
     public int TranchesPayees { get; set; }
     public bool PaiementMinimum { get; set; }
     public decimal Total { get; set; }
-    public string Statut { get; set; } = "Brouillon"; // Brouillon | Validee | Comptabilisee
+    public string Statut { get; set; } = "Brouillon"; // Brouillon | Déposée | Payée
     public string Note { get; set; } = "";
     /// <summary>
     /// A missing property in the saved JSON leaves these lists empty rather than null.

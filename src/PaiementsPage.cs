@@ -1,4 +1,4 @@
-/* Section 6 — Paiements (menu « Paiements ») :
+/* Paiements (menu « Paiements ») :
  *  - vue d'ensemble des versements à encaisser (filtre société) ;
  *  - page détail rassemblant infos, paiement, mode et dates, scan.
  */

@@ -4,7 +4,7 @@ namespace DeclarationDGI
     public class SaisiePaiementPage : Page
     {
         readonly Declaration d;
-        readonly int tranche;       // 0 = affaire, 1-3 = tranche TVA
+        readonly int tranche;       // 0 = déclaration entière, 1-3 = tranche de l'IFU (G12 fractionnée)
         readonly decimal montant;
         readonly System.Action retour;
 

@@ -113,7 +113,7 @@ public class ApercuPage : Control
             TextRenderer.DrawText(g, Loc.T("Aperçu de la page indisponible (les champs restent déplaçables)."),
                 Font, new Point(12, 12), Color.Gray);
         }
-        double e1 = Echelle;
+        double echelle = Echelle;
         foreach (var c in Champs)
         {
             if (c.Page != Page) continue;
@@ -124,14 +124,14 @@ public class ApercuPage : Control
             using (var pen = new Pen(sel ? Color.FromArgb(234, 88, 12) : Color.FromArgb(37, 99, 235), sel ? 2 : 1))
                 g.DrawRectangle(pen, r.X, r.Y, r.Width, r.Height);
             // texte borné à la zone, coupé à 1 px : ré-ancre dans l'écart comme le rendu PDF
-            float size = (float)(Math.Max(5, Math.Min(c.Taille, c.Base.Height - 1)) * e1);
+            float size = (float)(Math.Max(5, Math.Min(c.Taille, c.Base.Height - 1)) * echelle);
             const float pad = 2f;
-            float maxW = (float)(r.Width - 2 * pad * e1);
-            while (size > 5 * e1)
+            float maxW = (float)(r.Width - 2 * pad * echelle);
+            while (size > 5 * echelle)
             {
                 using var f = new Font("Arial", size, FontStyle.Regular, GraphicsUnit.Pixel);
                 if (g.MeasureString(c.Texte, f).Width <= maxW) break;
-                size -= (float)(0.5 * e1);
+                size -= (float)(0.5 * echelle);
             }
             using var font = new Font("Arial", size, FontStyle.Regular, GraphicsUnit.Pixel);
             // When MontantsAGauche is set, right-aligned amounts are drawn left-aligned.
@@ -146,23 +146,23 @@ public class ApercuPage : Control
             {
                 case Alignement.Droite:
                     fmt.Alignment = StringAlignment.Far;
-                    rc.Width -= (float)(pad * e1);
+                    rc.Width -= (float)(pad * echelle);
                     break;
                 case Alignement.Centre:
                     fmt.Alignment = StringAlignment.Center;
                     break;
                 default:
                     fmt.Alignment = StringAlignment.Near;
-                    rc.X += (float)(pad * e1);
-                    rc.Width -= (float)(pad * e1);
+                    rc.X += (float)(pad * echelle);
+                    rc.Width -= (float)(pad * echelle);
                     break;
             }
             // The clip is saved and restored so that clipping to this box does not cut off the
             // boxes drawn after it.
-            using var ecart = g.Clip;
+            using var clipPrecedent = g.Clip;
             g.SetClip(r, CombineMode.Intersect);   // le texte ré-ancré ne peut pas fuir de l'écart
             g.DrawString(c.Texte, font, Brushes.Black, rc, fmt);
-            g.Clip = ecart;
+            g.Clip = clipPrecedent;
             fmt.Dispose();
         }
     }
@@ -206,10 +206,10 @@ public class ApercuPage : Control
     {
         base.OnMouseMove(e);
         if (!_glisse) { Cursor = Toucher(e.Location) != null ? Cursors.SizeAll : Cursors.Default; return; }
-        double e1 = Echelle;
-        double dxSouris = (e.X - _depart.X) / e1;
+        double echelle = Echelle;
+        double dxSouris = (e.X - _depart.X) / echelle;
         // A 15 px move at 1.529 px/pt gives about 9.8 pt, rounded to 0.1 pt below.
-        double dySouris = (e.Y - _depart.Y) / e1;
+        double dySouris = (e.Y - _depart.Y) / echelle;
         foreach (var kv in _initiaux)
         {
             if (!Dec.TryGetValue(kv.Key, out var d)) Dec[kv.Key] = d = new[] { 0.0, 0.0 };

@@ -165,13 +165,13 @@ public class DeclarationWizard : FormBase
 
     private void MajPeriode()
     {
-        int k = FormulaireChoisi is { } f && SocieteChoisie is { } c ? Decoupage(f.Code, c.Regime) : 0;
-        string libelle = k == 1 ? "Mois" : "Trimestre";
-        _lblPeriode.Visible = _periode.Visible = k > 0;
-        if (k == 0 || _lblPeriode.Text == libelle) return;
+        int decoupage = FormulaireChoisi is { } f && SocieteChoisie is { } c ? Decoupage(f.Code, c.Regime) : 0;
+        string libelle = decoupage == 1 ? "Mois" : "Trimestre";
+        _lblPeriode.Visible = _periode.Visible = decoupage > 0;
+        if (decoupage == 0 || _lblPeriode.Text == libelle) return;
         _lblPeriode.Text = libelle;
         _periode.Items.Clear();
-        _periode.Items.AddRange(k == 1 ? Echeances.Mois : Trimestres);
+        _periode.Items.AddRange(decoupage == 1 ? Echeances.Mois : Trimestres);
     }
 
     /// <summary>Contrôle l'étape 1 puis crée la déclaration (brouillon) ; une déclaration existante passe.</summary>
@@ -180,11 +180,11 @@ public class DeclarationWizard : FormBase
         if (_d != null) return true;
         var c = SocieteChoisie;
         var f = FormulaireChoisi;
-        int k = c != null && f != null ? Decoupage(f.Code, c.Regime) : 0;
+        int decoupage = c != null && f != null ? Decoupage(f.Code, c.Regime) : 0;
         string? refus = c == null || f == null ? "Choisissez la société et le type de déclaration."
             : f.Code == "G12" && c.NouveauContribuable ? "Nouveau contribuable : la G12 n'est pas due (art. 3 bis CPF). Déposez seulement la G12 bis, avant le 20 janvier de l'année suivant le début d'activité."
             : f.Code == "G50 ter" && !c.ASalaries ? "La société n'est pas marquée « employeur » : cochez-le dans Mes sociétés → Modifier."
-            : k > 0 && _periode.SelectedIndex < 0 ? "Choisissez la période."
+            : decoupage > 0 && _periode.SelectedIndex < 0 ? "Choisissez la période."
             : null;
         if (refus != null)
         {
@@ -193,7 +193,7 @@ public class DeclarationWizard : FormBase
         }
         int an = (int)_annee.SelectedItem;
         int p = _periode.SelectedIndex + 1;
-        string periode = k == 1 ? $"{p:00}/{an}" : k == 2 ? $"T{p}/{an}" : $"{an}";
+        string periode = decoupage == 1 ? $"{p:00}/{an}" : decoupage == 2 ? $"T{p}/{an}" : $"{an}";
         var existe = _app.Data.Declarations.FirstOrDefault(x => x.SocieteId == c!.Id && x.Code == f!.Code && x.Periode == periode);
         if (existe != null)
         {

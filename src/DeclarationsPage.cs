@@ -68,10 +68,10 @@ namespace DeclarationDGI
             // Barre d'actions en BAS (flux horizontal).
             // DockStyle.Bottom + Height 58 + Padding.Top 10 : 48 px de zone d'actions.
             WF.FlowLayoutPanel bas = new WF.FlowLayoutPanel { Dock = WF.DockStyle.Bottom, Height = 58, Padding = new WF.Padding(0, 10, 0, 0) };
-            ja("Modifier", Modifier, 120);
-            ja("Générer le PDF", delegate { if (Selection != null) App.GenererPdfInteractif(Selection); }, 160);
-            ja("Marquer déposée", MarquerDeposee, 170);
-            ja("Supprimer", Supprimer, 120);
+            AjouterBouton("Modifier", Modifier, 120);
+            AjouterBouton("Générer le PDF", delegate { if (Selection != null) App.GenererPdfInteractif(Selection); }, 160);
+            AjouterBouton("Marquer déposée", MarquerDeposee, 170);
+            AjouterBouton("Supprimer", Supprimer, 120);
 
             Controls.Add(grille);
             Controls.Add(bas);
@@ -80,7 +80,7 @@ namespace DeclarationDGI
             // bottom bar.
             grille.BringToFront();
 
-            void ja(string t, Action a, int w = 150)
+            void AjouterBouton(string t, Action a, int w = 150)
             {
                 BoutonRond b = new BoutonRond(t, false) { Width = w, Margin = new WF.Padding(0, 0, 8, 0) };
                 b.Click += delegate { a(); };
@@ -135,15 +135,15 @@ namespace DeclarationDGI
                 bool replie = _replies.Contains(g.Key);
                 // The header count and the N2 total cover the whole group, even when it is folded.
                 int idx = grille.Rows.Add($"{(replie ? "▶" : "▼")}  Exercice {g.Key}", $"{g.Count()} décl.", "", "", g.Sum(x => x.Total).ToString("N2"), "");
-                WF.DataGridViewRow en = grille.Rows[idx];
-                en.Tag = g.Key;
-                en.DefaultCellStyle.BackColor = Color.FromArgb(226, 232, 240);
+                WF.DataGridViewRow entete = grille.Rows[idx];
+                entete.Tag = g.Key;
+                entete.DefaultCellStyle.BackColor = Color.FromArgb(226, 232, 240);
                 // Selection colours match the normal colours so a header never looks selected.
-                en.DefaultCellStyle.SelectionBackColor = Color.FromArgb(226, 232, 240);
-                en.DefaultCellStyle.ForeColor = Theme.Navy;
-                en.DefaultCellStyle.SelectionForeColor = Theme.Navy;
-                en.DefaultCellStyle.Font = Theme.F(10f, FontStyle.Bold);
-                en.Cells[0].Style.Font = Theme.F(10.5f, FontStyle.Bold);
+                entete.DefaultCellStyle.SelectionBackColor = Color.FromArgb(226, 232, 240);
+                entete.DefaultCellStyle.ForeColor = Theme.Navy;
+                entete.DefaultCellStyle.SelectionForeColor = Theme.Navy;
+                entete.DefaultCellStyle.Font = Theme.F(10f, FontStyle.Bold);
+                entete.Cells[0].Style.Font = Theme.F(10.5f, FontStyle.Bold);
                 if (replie) continue;
 
                 // Déclarations plus récentes en haut de chaque exercice.

@@ -170,20 +170,20 @@ public static class Loc
         // the prefix is mirrored, giving "← الإعدادات".
         if (a > 0 || b < s.Length)
         {
-            string core = s[a..b], co2 = T(core);
+            string core = s[a..b], traduit = T(core);
             // When the core has no translation, the original text comes back unmirrored, so
             // untranslated labels keep their arrows as written.
-            return (co2 == core) ? s : Miroir(s[..a]) + co2 + Miroir(s[b..]);
+            return (traduit == core) ? s : Miroir(s[..a]) + traduit + Miroir(s[b..]);
         }
         // Reached only when nothing was trimmed, so the text has no leading or trailing line
         // break. Splitting on '\n' leaves any '\r' at the end of a line. That '\r' counts as a
         // border, so it is kept around the translated line.
         if (s.Contains('\n')) // ligne par ligne
         {
-            var lp = s.Split('\n');
-            var tp = lp.Select(T).ToArray();
+            var lignes = s.Split('\n');
+            var traduites = lignes.Select(T).ToArray();
             // The original instance is returned when no line changed.
-            return tp.SequenceEqual(lp) ? s : string.Join("\n", tp);
+            return traduites.SequenceEqual(lignes) ? s : string.Join("\n", traduites);
         }
         // " — " is tried before " · ". The first separator that changes at least one part wins. If
         // none does, the templates get their turn. A template containing " — ", such as "Nouveau
@@ -204,10 +204,10 @@ public static class Loc
             // stays as the literal "{n}".
             if (m.Success) return Regex.Replace(mod, @"\{(\d)\}", x => { var g = m.Groups["g" + x.Groups[1].Value]; return g.Success ? T(g.Value) : x.Value; });
         }
-        var mm = _moisRe!.Match(s);
+        var moisAnnee = _moisRe!.Match(s);
         // Example: if "Mars" is one of the alternatives, "Mars 2025" becomes "مارس 2025". A month
         // without an Exact pair leaves the whole text in French.
-        if (mm.Success && Exact.TryGetValue(mm.Groups[1].Value, out string? m2)) return m2 + " " + mm.Groups[2].Value;
+        if (moisAnnee.Success && Exact.TryGetValue(moisAnnee.Groups[1].Value, out string? moisAr)) return moisAr + " " + moisAnnee.Groups[2].Value;
         return s;
     }
 

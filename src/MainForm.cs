@@ -666,11 +666,11 @@ public class MainForm : FormBase
     private void AfficherNotifications()
     {
         var ns = Notifications.Calculer(Data, DateTime.Today);
-        const int TW = 410, TH = 58, MARGE = 8, EN_TETE = 46;
+        const int LARGEUR = 410, HAUTEUR_CARTE = 58, MARGE = 8, EN_TETE = 46;
         // Between 1 and 6 card slots are sized. With 3 notifications the height is 46 + 3 × 66 + 8
         // = 252. With none, one slot holds the message. More than 6 scroll.
         int visibles = Math.Max(1, Math.Min(ns.Count, 6));
-        var panel = new Panel { Size = new Size(TW, EN_TETE + visibles * (TH + MARGE) + MARGE), BackColor = Color.White };
+        var panel = new Panel { Size = new Size(LARGEUR, EN_TETE + visibles * (HAUTEUR_CARTE + MARGE) + MARGE), BackColor = Color.White };
         var drop = new ToolStripDropDown { AutoClose = true, Padding = Padding.Empty };
         // Couleurs uniformes du popup (sinon le ToolStrip peint sa propre bordure claire).
         drop.BackColor = Color.White;
@@ -689,7 +689,7 @@ public class MainForm : FormBase
         {
             var carte = new Panel
             {
-                Size = new Size(TW - 38, TH),
+                Size = new Size(LARGEUR - 38, HAUTEUR_CARTE),
                 Margin = new Padding(0, 0, 0, MARGE),
                 BackColor = Color.FromArgb(248, 250, 252),
                 Cursor = n.Page != null ? Cursors.Hand : Cursors.Default
@@ -698,12 +698,12 @@ public class MainForm : FormBase
             var bTitre = new Label
             {
                 Text = n.Titre, Font = Theme.F(9.5f, FontStyle.Bold), AutoSize = false, AutoEllipsis = true,
-                Location = new Point(14, 8), Size = new Size(TW - 60, 20), BackColor = Color.Transparent
+                Location = new Point(14, 8), Size = new Size(LARGEUR - 60, 20), BackColor = Color.Transparent
             };
             var bDetail = new Label
             {
                 Text = n.Detail, ForeColor = Theme.Muted, Font = Theme.F(8.5f), AutoSize = false, AutoEllipsis = true,
-                Location = new Point(14, 31), Size = new Size(TW - 60, 20), BackColor = Color.Transparent
+                Location = new Point(14, 31), Size = new Size(LARGEUR - 60, 20), BackColor = Color.Transparent
             };
             carte.Controls.Add(bTitre);
             carte.Controls.Add(bDetail);
@@ -1085,8 +1085,8 @@ public class MainForm : FormBase
     {
         // The preview path depends only on the code, so each preview overwrites the previous one
         // for that form.
-        var tmp = Path.Combine(Path.GetTempPath(), "apercu_" + d.Code.Replace(' ', '_') + ".pdf");
-        if (await GenererPdfAsync(d, tmp)) Ouvrir(tmp);
+        var chemin = Path.Combine(Path.GetTempPath(), "apercu_" + d.Code.Replace(' ', '_') + ".pdf");
+        if (await GenererPdfAsync(d, chemin)) Ouvrir(chemin);
     }
 
     // Utilitaire d'élément de menu.

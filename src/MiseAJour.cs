@@ -175,24 +175,24 @@ public static class MiseAJour
         if (!File.Exists(Path.Combine(source, Path.GetFileName(exe))))
             throw new InvalidDataException("Archive invalide : " + Path.GetFileName(exe) + " introuvable.");
         string cmd = Path.Combine(Path.GetDirectoryName(fichier)!, "maj.cmd");
-        var s = new System.Text.StringBuilder();
-        s.AppendLine("@echo off");
+        var script = new System.Text.StringBuilder();
+        script.AppendLine("@echo off");
         // The script is UTF-8 without a BOM. Switching the code page keeps accented paths intact.
-        s.AppendLine("chcp 65001 >nul");
-        s.AppendLine("set n=0");
+        script.AppendLine("chcp 65001 >nul");
+        script.AppendLine("set n=0");
         // The pause lets the application exit so its files are no longer locked.
-        s.AppendLine("timeout /t 2 /nobreak >nul");
-        s.AppendLine(":retry");
-        s.AppendLine("set /a n+=1");
+        script.AppendLine("timeout /t 2 /nobreak >nul");
+        script.AppendLine(":retry");
+        script.AppendLine("set /a n+=1");
         // xcopy only adds and overwrites files. Files that are absent from the archive, such as
         // the kept data folders, are never deleted.
-        s.AppendLine($"xcopy \"{source}\\*\" \"{dossier}\\\" /E /Y /Q /I >nul");
+        script.AppendLine($"xcopy \"{source}\\*\" \"{dossier}\\\" /E /Y /Q /I >nul");
         // Retries a failed copy up to 10 times, 2 seconds apart. After that the application is
         // restarted whatever the result.
-        s.AppendLine("if errorlevel 1 if %n% lss 10 (timeout /t 2 /nobreak >nul & goto retry)");
-        s.AppendLine($"start \"\" \"{exe}\"");
+        script.AppendLine("if errorlevel 1 if %n% lss 10 (timeout /t 2 /nobreak >nul & goto retry)");
+        script.AppendLine($"start \"\" \"{exe}\"");
         // No BOM, because cmd would read it as part of the first command.
-        File.WriteAllText(cmd, s.ToString(), new System.Text.UTF8Encoding(false));
+        File.WriteAllText(cmd, script.ToString(), new System.Text.UTF8Encoding(false));
         var psi = new ProcessStartInfo("cmd.exe", "/c \"" + cmd + "\"")
         { UseShellExecute = true, WindowStyle = ProcessWindowStyle.Hidden };
         // The runas verb only works with UseShellExecute set to true.

@@ -183,10 +183,10 @@ public static class Calcul
         {
             // Total = IRG versé ; les salaires imposables servent au contrôle de cohérence.
             decimal irg = l.Where(x => x.Famille == Modeles.FamIrg).Sum(x => x.Montant);
-            decimal si = l.Where(x => x.Famille == Modeles.FamSalI).Sum(x => x.Montant);
-            if (irg > 0 && si == 0)
+            decimal salaires = l.Where(x => x.Famille == Modeles.FamSalI).Sum(x => x.Montant);
+            if (irg > 0 && salaires == 0)
                 info = "Saisissez aussi le montant des salaires imposables (colonne du formulaire)";
-            else if (si > 0 && irg > si)
+            else if (salaires > 0 && irg > salaires)
                 info = "IRG supérieur aux salaires imposables : à vérifier";
             // Only the IRG counts toward the amount due; salaries are used just for the warnings
             // above.

@@ -72,7 +72,7 @@ namespace DeclarationDGI
         }
         #region Moteur
 
-        static readonly (string chiffres, string lettres)[] ChampsTrimestres =
+        static readonly (string salaires, string irg)[] ChampsTrimestres =
         {
             ("Texte73", "Texte77"), ("Texte74", "Texte78"),
             ("Texte75", "Texte79"), ("Texte76", "Texte80")
@@ -108,10 +108,10 @@ namespace DeclarationDGI
                 { "@B_NOUVEAU", Z(303.1, 751.7, 324.5, 768.7) }, // nouveau contribuable
             };
             // Tableau des revenus du G12 bis (page 2) : quatre rangées, huit colonnes.
-            (double a, double b)[] rangees = { (96.9, 147.6), (148.6, 181.9), (182.9, 234.6), (235.6, 260.6) };
-            (string suf, double h, double b)[] cols = { ("RIMP", 129.6, 176.8), ("RGLOB", 227.5, 290.2), ("REXO", 177.8, 226.5), ("PIMP", 291.2, 347), ("PEXO", 348, 396.5), ("PGLOB", 397.5, 453.3), ("COMP", 454.3, 524.1), ("IFU", 525.1, 582.3) };
+            (double haut, double bas)[] rangees = { (96.9, 147.6), (148.6, 181.9), (182.9, 234.6), (235.6, 260.6) };
+            (string suf, double x1, double x2)[] cols = { ("RIMP", 129.6, 176.8), ("RGLOB", 227.5, 290.2), ("REXO", 177.8, 226.5), ("PIMP", 291.2, 347), ("PEXO", 348, 396.5), ("PGLOB", 397.5, 453.3), ("COMP", 454.3, 524.1), ("IFU", 525.1, 582.3) };
             for (int r = 0; r < rangees.Length; r++)
-                foreach (var c in cols) zones[$"@P2_R{r}_{c.suf}"] = Z(c.h, rangees[r].a, c.b, rangees[r].b);
+                foreach (var c in cols) zones[$"@P2_R{r}_{c.suf}"] = Z(c.x1, rangees[r].haut, c.x2, rangees[r].bas);
             zones["@P2_IFU_A_PAYER"] = Z(426, 437.5, 582, 456.3);
             zones["@P2_LIEU"] = Z(80, 520.5, 154, 534.5);
             // G12, page 1.
@@ -124,10 +124,10 @@ namespace DeclarationDGI
             zones["@G12_EXO_ANGEM"] = Z(313.9, 308.2, 325.8, 320.8); zones["@G12_EXO_ARTISANAT"] = Z(439.6, 307.8, 451.8, 320);
             zones["@G12_EXO_AUTRES"] = Z(564.8, 308.2, 576.7, 320.4);
             // Tableau du G12 : quatre rangées, quatre colonnes, avec une petite marge intérieure.
-            (double a, double b)[] rangeesG12 = { (477.4, 503.3), (503.3, 521.3), (521.3, 549.7), (549.7, 567.7) };
-            (string suf, double h, double b)[] colsG12 = { ("GLOB", 233.6, 330.8), ("IMP", 330.8, 389.9), ("EXO", 389.9, 467.6), ("IFU", 467.6, 582.5) };
+            (double haut, double bas)[] rangeesG12 = { (477.4, 503.3), (503.3, 521.3), (521.3, 549.7), (549.7, 567.7) };
+            (string suf, double x1, double x2)[] colsG12 = { ("GLOB", 233.6, 330.8), ("IMP", 330.8, 389.9), ("EXO", 389.9, 467.6), ("IFU", 467.6, 582.5) };
             for (int r = 0; r < rangeesG12.Length; r++)
-                foreach (var c in colsG12) zones[$"@G12_T{r}_{c.suf}"] = Z(c.h + 1.5, rangeesG12[r].a + 1, c.b - 1.5, rangeesG12[r].b - 1);
+                foreach (var c in colsG12) zones[$"@G12_T{r}_{c.suf}"] = Z(c.x1 + 1.5, rangeesG12[r].haut + 1, c.x2 - 1.5, rangeesG12[r].bas - 1);
             // The entries from here without Z are already measured from the bottom.
             zones["@G12_LIEU"] = (139, 76.3, 201, 86.2);
             // Paiement (page 2) : NIF, NIN et cases à cocher.
@@ -238,13 +238,13 @@ namespace DeclarationDGI
             {
                 // The row is chosen by label prefix. A later line in the same row overwrites the
                 // earlier cells, but the totals still add up every line.
-                int g = l.Libelle.StartsWith("Auto-") ? 2 : l.Libelle.StartsWith("Autres") ? 1 : 0;
+                int rang = l.Libelle.StartsWith("Auto-") ? 2 : l.Libelle.StartsWith("Autres") ? 1 : 0;
                 // A line with zero base and zero amount is skipped even if it has an exempt part.
                 if (l.Base == 0 && l.Montant == 0) continue;
-                v[rangees[g][0]] = N(l.Base);
-                v[rangees[g][1]] = N(l.Base - l.Exonere);
-                if (l.Exonere != 0) v[rangees[g][2]] = N(l.Exonere);
-                v[rangees[g][3]] = N(l.Montant);
+                v[rangees[rang][0]] = N(l.Base);
+                v[rangees[rang][1]] = N(l.Base - l.Exonere);
+                if (l.Exonere != 0) v[rangees[rang][2]] = N(l.Exonere);
+                v[rangees[rang][3]] = N(l.Montant);
                 baseT += l.Base; exoT += l.Exonere;
                 imp += l.Montant;
             }
@@ -272,13 +272,13 @@ namespace DeclarationDGI
             v["@P2_PAY_NIN"] = T(c.NIN);
             var r = d.Regles ?? new Parametres();
             // Two-digit year, so 2024 gives "24".
-            string a2 = (annee % 100).ToString("00", CultureInfo.InvariantCulture);
+            string anneeDeuxChiffres = (annee % 100).ToString("00", CultureInfo.InvariantCulture);
             decimal minimum = Calcul.MinimumApplicable(d.Lignes, r, d.Regime);
             // Auto-entrepreneur au minimum de perception : seul le cadre du minimum est rempli.
             if (d.Regime == Regime.AutoEntrepreneur && d.PaiementMinimum)
             {
                 v["@P2_PAY_MIN_MONTANT"] = N(minimum);
-                v["@P2_PAY_MIN_ANNEE"] = T(a2);
+                v["@P2_PAY_MIN_ANNEE"] = T(anneeDeuxChiffres);
                 return;
             }
             // A non-positive d.Total is recomputed. If the result is still zero or negative, only
@@ -291,14 +291,14 @@ namespace DeclarationDGI
             bool sousMinimum = total <= minimum && !d.Fractionne;
             bool exonere = Exo.CaseFormulaire(c, annee) != null;
             // Sous le minimum : le cadre du minimum est rempli ; un assujetti exonéré s'arrête là.
-            if (sousMinimum) { v["@P2_PAY_MIN_MONTANT"] = N(total); v["@P2_PAY_MIN_ANNEE"] = T(a2); if (exonere) return; }
+            if (sousMinimum) { v["@P2_PAY_MIN_MONTANT"] = N(total); v["@P2_PAY_MIN_ANNEE"] = T(anneeDeuxChiffres); if (exonere) return; }
             // Fewer than three instalments fall back to a single payment.
             if (sousMinimum || !d.Fractionne || t.Count < 3)
             {
                 v[CaseIntegral] = coche;
                 v["@P2_PAY_INT_CHIFFRES"] = N(total);
                 v["@P2_PAY_INT_LETTRES"] = T(Lettres.Montant(total));
-                v["@P2_PAY_INT_ANNEE"] = T(a2);
+                v["@P2_PAY_INT_ANNEE"] = T(anneeDeuxChiffres);
             }
             else
             {
@@ -306,9 +306,9 @@ namespace DeclarationDGI
                 for (int i = 0; i < 3; i++)
                 {
                     var pre = "@P2_PAY_T" + (i + 1);
-                    v[pre + "_CHIFFRES"] = N(t[i].Item2);
-                    v[pre + "_LETTRES"] = T(Lettres.Montant(t[i].Item2));
-                    v[pre + "_ANNEE"] = T(a2);
+                    v[pre + "_CHIFFRES"] = N(t[i].Montant);
+                    v[pre + "_LETTRES"] = T(Lettres.Montant(t[i].Montant));
+                    v[pre + "_ANNEE"] = T(anneeDeuxChiffres);
                 }
             }
         }
@@ -322,20 +322,20 @@ namespace DeclarationDGI
         {
             int annee = Echeances.AnneeFiscale(d.Periode);
             // Full four-digit year here, unlike the two-digit one on the G12 payment page.
-            var a = annee.ToString(CultureInfo.InvariantCulture);
+            var anneeTexte = annee.ToString(CultureInfo.InvariantCulture);
             var v = new Dictionary<string, Ecriture>
             {
                 ["Texte62"] = T(c.Wilaya), ["Texte63"] = T(c.Structure), ["Texte64"] = T(c.Recette),
-                ["Texte65"] = T(c.Commune), ["Texte66"] = T(a),
-                ["Texte57"] = Ge(c, c.Wilaya), ["Texte58"] = T(c.Structure), ["Texte59"] = Ge(c, c.Recette), ["Texte60"] = GeCommune(c), ["Texte61"] = T(a),
+                ["Texte65"] = T(c.Commune), ["Texte66"] = T(anneeTexte),
+                ["Texte57"] = Ge(c, c.Wilaya), ["Texte58"] = T(c.Structure), ["Texte59"] = Ge(c, c.Recette), ["Texte60"] = GeCommune(c), ["Texte61"] = T(anneeTexte),
                 ["Texte70"] = T(c.Nom), ["Texte71"] = T(c.Activite), ["Texte72"] = T(c.AdresseActivite),
                 ["Texte84"] = GeLieu(c), ["Texte81"] = GeLieu(c)
             };
             // Un caractère par case : NIF en 18 cases, article en 11, code d'activité en 9.
-            var nif = Alnum(c.NIF); var art = Alnum(c.NumArticle); var action = Alnum(c.CodeActivite);
+            var nif = Alnum(c.NIF); var art = Alnum(c.NumArticle); var code = Alnum(c.CodeActivite);
             v["@T_NIF"] = new Ecriture(nif, Alignement.Centre, 18);
             v["@T_ART"] = new Ecriture(art, Alignement.Centre, 11);
-            v["@T_CODE"] = new Ecriture(action, Alignement.Centre, 9);
+            v["@T_CODE"] = new Ecriture(code, Alignement.Centre, 9);
             // Trimestres déjà déclarés de l'exercice, puis la déclaration courante qui l'emporte sur son trimestre.
             var parTrim = new Dictionary<int, Declaration>();
             // Older declarations are applied first, so the most recent one for a quarter wins. The
@@ -351,11 +351,11 @@ namespace DeclarationDGI
             if (trimCourant > 0) parTrim[trimCourant] = d;
             foreach (var (trim, item) in parTrim)
             {
-                var (h1, h2) = Modeles.MontantsG50Ter(item);
+                var (salaires, irg) = Modeles.MontantsG50Ter(item);
                 // The quarter's pair in ChampsTrimestres is at index quarter − 1. A zero value
                 // leaves its field blank.
-                if (h1 != 0) v[ChampsTrimestres[trim - 1].chiffres] = N(h1);
-                if (h2 != 0) v[ChampsTrimestres[trim - 1].lettres] = N(h2);
+                if (salaires != 0) v[ChampsTrimestres[trim - 1].salaires] = N(salaires);
+                if (irg != 0) v[ChampsTrimestres[trim - 1].irg] = N(irg);
             }
             return v;
         }

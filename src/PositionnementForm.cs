@@ -188,16 +188,16 @@ public class PositionnementForm : FormBase
             var valeurs = Echantillon(code);
             double taille = (double)_app.Data.Parametres.TaillePolicePdf;
             // Rows are ordered by page, then by the second coordinate of the position, descending.
-            foreach (var (cle, ecriture, pos) in valeurs.Select(kv => (kv.Key, kv.Value, PdfRemplisseur.Emplacement(kv.Key))).OrderBy(x => x.Item3.Item1).ThenByDescending(x => x.Item3.Item2).ToList())
+            foreach (var (cle, ecriture, pos) in valeurs.Select(kv => (kv.Key, kv.Value, pos: PdfRemplisseur.Emplacement(kv.Key))).OrderBy(x => x.pos.page).ThenByDescending(x => x.pos.haut).ToList())
             {
-                AjouterLigne(cle, Libelle(cle, pos.Item1));
+                AjouterLigne(cle, Libelle(cle, pos.page));
                 // A key without geometry still gets a grid row but is not drawn on the preview.
                 if (PdfRemplisseur.Geometrie(cle, out double l, out double t, out double w, out double h, out bool gauche))
                 {
                     // Left-aligned fields get a width estimated from the text: 10 characters at
                     // size 9 gives 10 × 9 × 0.52 + 4 = 50.8 pt. The minimum is 20 pt.
                     if (gauche) w = Math.Max(20, ecriture.Valeur.Length * taille * 0.52 + 4);
-                    apercu.Champs.Add(new ChampApercu { Cle = cle, Page = pos.Item1, Texte = ecriture.Valeur, Align = gauche ? Alignement.Gauche : ecriture.Align, Taille = taille, Base = new RectangleF((float)l, (float)t, (float)w, (float)h) });
+                    apercu.Champs.Add(new ChampApercu { Cle = cle, Page = pos.page, Texte = ecriture.Valeur, Align = gauche ? Alignement.Gauche : ecriture.Align, Taille = taille, Base = new RectangleF((float)l, (float)t, (float)w, (float)h) });
                 }
             }
         }
@@ -241,12 +241,11 @@ public class PositionnementForm : FormBase
         // The cache key is the full path. A missing or unreadable image is cached as null, so the
         // file is not retried. The images are disposed in FormClosed.
         string fich = Path.Combine(AppContext.BaseDirectory, "Formulaires", "Apercu", $"{code.Replace(' ', '_')}_p{page + 1}.jpg");
-        string cle = fich;
-        if (_fonds.TryGetValue(cle, out var f)) return f;
+        if (_fonds.TryGetValue(fich, out var f)) return f;
         try { f = File.Exists(fich) ? Image.FromFile(fich) : null; } catch { f = null; }
         // Mono leaves this double-buffered control blank with a 24-bit picture: a 32-bit copy is drawn.
         if (f != null) using (var brut = f) f = new Bitmap(brut);
-        _fonds[cle] = f!;
+        _fonds[fich] = f!;
         return f;
     }
 

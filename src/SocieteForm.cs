@@ -134,23 +134,23 @@ public class SocieteForm : FormBase
             return grille;
         }
 
-        var g1 = Carte("Identité", "Raison sociale et identifiants fiscaux");
-        AjouterChamp(g1, "Nom / Raison sociale", txtNom, 0, 0, 2);
-        AjouterChamp(g1, "NIF", txtNif, 0, 1);
-        AjouterChamp(g1, "NIS", txtNis, 1, 1);
-        AjouterChamp(g1, "NIN (identification nationale)", txtNin, 0, 2);
-        AjouterChamp(g1, "Numéro d'article d'imposition", txtArticle, 1, 2);
+        var gIdentite = Carte("Identité", "Raison sociale et identifiants fiscaux");
+        AjouterChamp(gIdentite, "Nom / Raison sociale", txtNom, 0, 0, 2);
+        AjouterChamp(gIdentite, "NIF", txtNif, 0, 1);
+        AjouterChamp(gIdentite, "NIS", txtNis, 1, 1);
+        AjouterChamp(gIdentite, "NIN (identification nationale)", txtNin, 0, 2);
+        AjouterChamp(gIdentite, "Numéro d'article d'imposition", txtArticle, 1, 2);
 
-        var g2 = Carte("Activité", "Nature, début et exonération éventuelle");
-        AjouterChamp(g2, "Activité(s) exercée(s)", txtActivite, 0, 0, 2);
-        AjouterChamp(g2, "Date de début d'activité", txtDateDebut, 0, 1);
-        AjouterChamp(g2, "Activité exonérée", cboExo, 1, 1);
-        AjouterChamp(g2, "Code activité (G50 ter, 9 caractères)", txtCodeActivite, 0, 2);
+        var gActivite = Carte("Activité", "Nature, début et exonération éventuelle");
+        AjouterChamp(gActivite, "Activité(s) exercée(s)", txtActivite, 0, 0, 2);
+        AjouterChamp(gActivite, "Date de début d'activité", txtDateDebut, 0, 1);
+        AjouterChamp(gActivite, "Activité exonérée", cboExo, 1, 1);
+        AjouterChamp(gActivite, "Code activité (G50 ter, 9 caractères)", txtCodeActivite, 0, 2);
 
-        var g3 = Carte("Coordonnées", "Adresses et contact");
-        AjouterChamp(g3, "Adresse du lieu d'exercice de l'activité", txtAdrActivite, 0, 0, 2);
-        AjouterChamp(g3, "Adresse du domicile du contribuable", txtAdrDomicile, 0, 1, 2);
-        AjouterChamp(g3, "Numéro de téléphone", txtTel, 0, 2);
+        var gCoordonnees = Carte("Coordonnées", "Adresses et contact");
+        AjouterChamp(gCoordonnees, "Adresse du lieu d'exercice de l'activité", txtAdrActivite, 0, 0, 2);
+        AjouterChamp(gCoordonnees, "Adresse du domicile du contribuable", txtAdrDomicile, 0, 1, 2);
+        AjouterChamp(gCoordonnees, "Numéro de téléphone", txtTel, 0, 2);
 
         var gBP = Carte("Business Partner", "Référence BP, e-mail, WhatsApp et adresse en arabe");
         AjouterChamp(gBP, "Business Partner (BP)", txtBP, 0, 0, 2);
@@ -159,21 +159,21 @@ public class SocieteForm : FormBase
         AjouterChamp(gBP, "Ville (en arabe)", txtVilleAr, 0, 2);
         AjouterChamp(gBP, "Commune (en arabe)", txtCommuneAr, 1, 2);
 
-        var g4 = Carte("Rattachement fiscal", "Régime et en-tête des formulaires DGI");
-        AjouterChamp(g4, "Régime fiscal", cboRegime, 0, 0, 2);
-        AjouterChamp(g4, "DIW de (wilaya)", cboWilaya, 0, 1);
-        AjouterChamp(g4, "Structure", txtStructure, 1, 1);
-        AjouterChamp(g4, "Recette des impôts de", txtRecette, 0, 2);
-        AjouterChamp(g4, "Commune de", cboCommune, 1, 2);
+        var gRattachement = Carte("Rattachement fiscal", "Régime et en-tête des formulaires DGI");
+        AjouterChamp(gRattachement, "Régime fiscal", cboRegime, 0, 0, 2);
+        AjouterChamp(gRattachement, "DIW de (wilaya)", cboWilaya, 0, 1);
+        AjouterChamp(gRattachement, "Structure", txtStructure, 1, 1);
+        AjouterChamp(gRattachement, "Recette des impôts de", txtRecette, 0, 2);
+        AjouterChamp(gRattachement, "Commune de", cboCommune, 1, 2);
 
-        var gPro = Carte("Options", "Situation particulière du contribuable");
+        var gOptions = Carte("Options", "Situation particulière du contribuable");
         foreach (var c in new[] { chkSalaries, chkNouveau, chkCloturee })
         {
             c.Font = Theme.F(10); c.ForeColor = Theme.Text; c.BackColor = Color.White; c.Margin = new Padding(2, 4, 0, 8);
         }
-        gPro.Controls.Add(chkSalaries, 0, 0); gPro.SetColumnSpan(chkSalaries, 2);
-        gPro.Controls.Add(chkNouveau, 0, 1); gPro.SetColumnSpan(chkNouveau, 2);
-        gPro.Controls.Add(chkCloturee, 0, 2); gPro.SetColumnSpan(chkCloturee, 2);
+        gOptions.Controls.Add(chkSalaries, 0, 0); gOptions.SetColumnSpan(chkSalaries, 2);
+        gOptions.Controls.Add(chkNouveau, 0, 1); gOptions.SetColumnSpan(chkNouveau, 2);
+        gOptions.Controls.Add(chkCloturee, 0, 2); gOptions.SetColumnSpan(chkCloturee, 2);
 
         // Valeurs — listes géographiques : toutes les wilayas, puis les communes de la wilaya
         txtNom.Text = s.Nom; txtNif.Text = s.NIF; txtNis.Text = s.NIS; txtNin.Text = s.NIN; txtArticle.Text = s.NumArticle;

@@ -201,26 +201,26 @@ namespace DeclarationDGI
                 Text = "⊕", Font = Theme.F(18f), ForeColor = Theme.Blue, AutoSize = true,
                 BackColor = Color.Transparent
             };
-            WF.Label l1 = new WF.Label
+            WF.Label titre = new WF.Label
             {
                 Text = "Ajouter une société", Font = Theme.F(11f, FontStyle.Bold), AutoSize = true,
                 BackColor = Color.Transparent
             };
-            WF.Label l2 = new WF.Label
+            WF.Label sousTitre = new WF.Label
             {
                 Text = "Créer un nouveau dossier fiscal", ForeColor = Theme.Muted, Font = Theme.F(8.5f),
                 AutoSize = true, BackColor = Color.Transparent
             };
             c.Controls.Add(plus);
-            c.Controls.Add(l1);
-            c.Controls.Add(l2);
+            c.Controls.Add(titre);
+            c.Controls.Add(sousTitre);
             Centrer(c, plus, 12);
-            Centrer(c, l1, 52);
-            Centrer(c, l2, 78);
+            Centrer(c, titre, 52);
+            Centrer(c, sousTitre, 78);
 
             // Each label takes its own clicks, so every one is wired. That way a click anywhere on
             // the card adds a company.
-            WF.Control[] clickables = { c, plus, l1, l2 };
+            WF.Control[] clickables = { c, plus, titre, sousTitre };
             foreach (WF.Control k in clickables)
             {
                 k.Cursor = WF.Cursors.Hand;

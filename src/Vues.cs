@@ -116,8 +116,8 @@ public class VueGeneralePage : Page
             var c = new CardPanel { Height = 58, Margin = new Padding(0, 0, 0, 6), BackColor = Color.FromArgb(248, 250, 252) };
             c.Controls.Add(new Label { Text = e.Libelle, Font = Theme.F(10, FontStyle.Bold), AutoSize = true, Location = new Point(14, 8), BackColor = Color.Transparent });
             c.Controls.Add(new Label { Text = $"{e.Societe.Nom} · {e.Date:dd/MM/yyyy}", ForeColor = Theme.Muted, Font = Theme.F(8.5f), AutoSize = true, Location = new Point(14, 32), BackColor = Color.Transparent });
-            var (fg, bg) = Echeances.CouleursEtat(e.Etat);
-            var badge = new Badge(e.Etat, fg, bg);
+            var (fond, couleur) = Echeances.CouleursEtat(e.Etat);
+            var badge = new Badge(e.Etat, fond, couleur);
             c.Controls.Add(badge);
             // Placed after the badge is added; later card resizes from Ajuster move it along the
             // right edge.

@@ -162,7 +162,7 @@ namespace DeclarationDGI
             }
 
             // Sélectionner la première DÉCLARATION (Tag de type Declaration), pas un en-tête d'année.
-            foreach (WF.DataGridViewRow r in grille.Rows.Cast<WF.DataGridViewRow>())
+            foreach (WF.DataGridViewRow r in grille.Rows)
                 if (r.Tag is Declaration) { grille.CurrentCell = r.Cells[0]; break; }
         }
 

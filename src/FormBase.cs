@@ -15,7 +15,7 @@ namespace DeclarationDGI
             // En arabe : disposition droite-à-gauche (Form gère la RTL nativement).
             RightToLeft = RightToLeft.Yes;
             // Mirroring only takes effect together with RightToLeft.Yes.
-            RightToLeftLayout = true;
+            RightToLeftLayout = Loc.MiroirFenetre;
         }
 
         protected override void OnLoad(EventArgs e)

@@ -111,7 +111,7 @@ public class IndicateurMaj : Control
                     g.DrawPath(bord, p);
         }
         // X equals MargeG. With Hauteur 32 and Icone 20, the icon starts 6 px from the top.
-        RectangleF d = new(6, (Height - Icone) / 2f, Icone, Icone);
+        RectangleF d = new(MargeG, (Height - Icone) / 2f, Icone, Icone);
         using (var bg = new SolidBrush(dispo ? Color.White : couleur))
             g.FillEllipse(bg, d);
         // Colours are inverted for "available": a white disc with a coloured mark, so it stands

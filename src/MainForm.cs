@@ -131,8 +131,7 @@ public class MainForm : FormBase
             };
             btn.FlatAppearance.BorderSize = 0;
             btn.FlatAppearance.MouseOverBackColor = Color.FromArgb(226, 234, 246);
-            var n = nom;
-            btn.Click += (s, e) => Aller(n);
+            btn.Click += (s, e) => Aller(nom);
             _nav[nom] = btn;
             navPanel.Controls.Add(btn);
         }
@@ -410,11 +409,10 @@ public class MainForm : FormBase
         int i = 0;
         foreach (var (nom, icone) in ItemsMenu)
         {
-            var n = nom;
             // The first eight entries get Ctrl+1 to Ctrl+8, with i = 0 mapping to D1. ItemsMenu
             // has exactly eight, so each one gets a shortcut.
             var keys = i < 8 ? Keys.Control | (Keys)((int)Keys.D1 + i) : Keys.None;
-            var it = Item(icone + "  " + Loc.T(nom), () => Aller(n), keys);
+            var it = Item(icone + "  " + Loc.T(nom), () => Aller(nom), keys);
             if (nom == "Paramètres") it.Enabled = Droits.Parametres;
             nav.DropDownItems.Add(it);
             i++;
@@ -446,7 +444,7 @@ public class MainForm : FormBase
         aide.DropDownItems.Add(Item("Raccourcis clavier", () => OuvrirGuide("Raccourcis clavier")));
         aide.DropDownItems.Add(Item("Dépannage", () => OuvrirGuide("Dépannage")));
         aide.DropDownItems.Add(new ToolStripSeparator());
-        aide.DropDownItems.Add(Item("Page officielle DGI (formulaires)", () => Ouvrir("https://www.mfdgi.gov.dz/fr/espace-telechargements/formulaires-declaration")));
+        aide.DropDownItems.Add(Item("Page officielle DGI (formulaires)", () => Ouvrir(Catalogue.PageDgi)));
         aide.DropDownItems.Add(Item("ZENTATIX — zentatix.dz", () => Ouvrir("https://zentatix.dz")));
         aide.DropDownItems.Add(new ToolStripSeparator());
         aide.DropDownItems.Add(Item("À propos", () => Loc.Box($"DigiFiscal {MiseAJour.CouranteTexte}\nAide à la préparation des déclarations fiscales DGI (Algérie).\nNe remplace pas la télédéclaration.\n\n{Licence.Libelle(Licence.Statut)}\n\nZENTATIX — zentatix.dz", "À propos", MessageBoxButtons.OK, MessageBoxIcon.Information)));
@@ -1048,15 +1046,14 @@ public class MainForm : FormBase
                 await File.WriteAllBytesAsync(CheminLocal(f), octets);
             }
             // 2) Si le PDF du poste n'a pas tous les champs du modèle embarqué, il est périmé : on resynchronise.
-            var modele = Path.Combine(AppContext.BaseDirectory, "Formulaires", f.NomFichier);
             // When an embedded model exists, steps 2 and 3 together leave the local copy identical
             // to it. A downloaded or kept local file is therefore used as is only when there is no
             // embedded model.
-            if (File.Exists(modele) && !ChampsCompatibles(CheminLocal(f), modele))
-                File.Copy(modele, CheminLocal(f), true);
+            if (File.Exists(embarque) && !ChampsCompatibles(CheminLocal(f), embarque))
+                File.Copy(embarque, CheminLocal(f), true);
             // 3) Mêmes champs mais contenu différent du modèle embarqué : on resynchronise aussi.
-            if (File.Exists(modele) && !MemeContenu(CheminLocal(f), modele))
-                File.Copy(modele, CheminLocal(f), true);
+            if (File.Exists(embarque) && !MemeContenu(CheminLocal(f), embarque))
+                File.Copy(embarque, CheminLocal(f), true);
             var manquants = PdfRemplisseur.Remplir(CheminLocal(f), sortie, valeurs, Data.Parametres.TaillePolicePdf, DecalagesPour(d.Code), Data.Parametres.MontantsAGauche);
             if (manquants.Count > 0)
                 Loc.Box("Champs introuvables dans le PDF : " + string.Join(", ", manquants),

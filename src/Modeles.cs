@@ -166,7 +166,7 @@ public static class Calcul
             foreach (var x in l)
             {
                 // Signe makes deductible VAT and the carried credit subtract from collected VAT.
-                if (x.Famille == "TVA") tva += (decimal)x.Signe * x.Montant;
+                if (x.Famille == "TVA") tva += x.Signe * x.Montant;
                 else autres += x.Montant;
             }
             // A negative VAT balance becomes a credit to carry forward and is not netted against

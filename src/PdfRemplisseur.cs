@@ -199,8 +199,7 @@ namespace DeclarationDGI
         {
             // fr-FR group separators come out as no-break spaces. They are turned into plain
             // spaces, so 1234567.5 gives "1 234 567,50".
-            var ci = new CultureInfo("fr-FR");
-            return v.ToString("N2", ci).Replace('\u202F', ' ').Replace('\u00A0', ' ');
+            return v.ToString("N2", new CultureInfo("fr-FR")).Replace('\u202F', ' ').Replace('\u00A0', ' ');
         }
 
         /// <summary>Texte aligné à gauche.</summary>
@@ -315,7 +314,7 @@ namespace DeclarationDGI
         /// <summary>
         /// Removes everything but letters and digits, so "12-345 6" gives "123456".
         /// </summary>
-        static string Alnum(string s) { if (s == null) return ""; char[] cf = s.Where(char.IsLetterOrDigit).ToArray(); return new string(cf); }
+        static string Alnum(string s) { if (s == null) return ""; return new string(s.Where(char.IsLetterOrDigit).ToArray()); }
 
         static Dictionary<string, Ecriture> ValeursG50Ter(Contribuable c, Declaration d,
             IEnumerable<Declaration> memeExercice)
@@ -476,9 +475,8 @@ namespace DeclarationDGI
             // A real check1 or check2 field in the form is drawn at its own rectangle. Otherwise
             // the tick is moved to its drawn zone, and alias keeps the old name so offsets stored
             // under check1 or check2 still apply.
-            foreach (var (modele, special) in new[] { (CaseIntegral, "@P2_PAY_CASE_INTEGRAL"), (CaseFractionne, "@P2_PAY_CASE_FRAC") })
+            foreach (var (modele, annexe) in new[] { (CaseIntegral, "@P2_PAY_CASE_INTEGRAL"), (CaseFractionne, "@P2_PAY_CASE_FRAC") })
             {
-                var annexe = special;
                 if (!valeurs.TryGetValue(modele, out var coche)) continue;
                 bool officiel = false;
                 try { officiel = Champs()?.Fields[modele] != null; } catch { }

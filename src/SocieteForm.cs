@@ -178,7 +178,7 @@ public class SocieteForm : FormBase
         // Valeurs — listes géographiques : toutes les wilayas, puis les communes de la wilaya
         txtNom.Text = s.Nom; txtNif.Text = s.NIF; txtNis.Text = s.NIS; txtNin.Text = s.NIN; txtArticle.Text = s.NumArticle;
         txtActivite.Text = s.Activite; txtDateDebut.Text = s.DateDebutActivite; txtAdrActivite.Text = s.AdresseActivite; txtAdrDomicile.Text = s.AdresseDomicile;
-        cboWilaya.Items.AddRange(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(Geo.Wilayas, wl => (object)new ItemGeo { Fr = wl, Aff = Aff(wl, null, true) })));
+        cboWilaya.Items.AddRange(Geo.Wilayas.Select(wl => (object)new ItemGeo { Fr = wl, Aff = Aff(wl, null, true) }).ToArray());
         cboWilaya.Text = Aff(s.Wilaya, null, true); // sélection silencieuse (formulaire pas encore affiché)
         txtStructure.Text = s.Structure; txtRecette.Text = s.Recette; cboCommune.Text = s.Commune;
         txtBP.Text = s.BP; txtTel.Text = s.Telephone; txtCodeActivite.Text = s.CodeActivite;
@@ -189,8 +189,7 @@ public class SocieteForm : FormBase
         // The combo lists exactly four regimes, so the stored value is clamped to 0..3. From here
         // on, the combo index and the Regime value are treated as the same number, so the list
         // order above must match the enum order.
-        int regimeInit = Math.Clamp((int)s.Regime, 0, 3);
-        cboRegime.SelectedIndex = regimeInit;
+        cboRegime.SelectedIndex = Math.Clamp((int)s.Regime, 0, 3);
         // Only a new company is moved to Forfaitaire. An existing company keeps a regime the
         // licence refuses, so it can still be opened and saved. This runs before Regime_Change is
         // attached, so no message box appears.
@@ -221,9 +220,9 @@ public class SocieteForm : FormBase
             string wFr = wilayaListee = ValeurFr(cboWilaya);
             cboCommune.Items.Clear();
             int code = Geo.CodeWilaya(wFr);
-            var liste = code > 0 ? Geo.Communes(code) : new System.Collections.Generic.List<string>();
+            var liste = code > 0 ? Geo.Communes(code) : new List<string>();
             if (liste.Count > 0)
-                cboCommune.Items.AddRange(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(liste, cm => (object)new ItemGeo { Fr = cm, Aff = Aff(cm, wFr, false) })));
+                cboCommune.Items.AddRange(liste.Select(cm => (object)new ItemGeo { Fr = cm, Aff = Aff(cm, wFr, false) }).ToArray());
             // After a wilaya change, a commune missing from the new list is cleared. The initial
             // fill (false) keeps the stored commune even if it is not listed. Contains compares
             // the French names case-sensitively.

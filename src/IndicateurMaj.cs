@@ -3,9 +3,7 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using Font = System.Drawing.Font;
 using Pen = System.Drawing.Pen;
-using Brush = System.Drawing.Brush;
 using Color = System.Drawing.Color;
-using Brushes = System.Drawing.Brushes;
 using Rectangle = System.Drawing.Rectangle;
 using RectangleF = System.Drawing.RectangleF;
 

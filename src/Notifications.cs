@@ -1,12 +1,5 @@
 using System.Windows.Forms;
-using System.Collections.Concurrent;
 using System.Linq;
-using System.Net.Http;
-using System.Security;
-using System.Security.Cryptography;
-using System.Text.Json;
-using Microsoft.Data.Sqlite;
-using Microsoft.Win32;
 
 namespace DeclarationDGI;
 

@@ -1,7 +1,4 @@
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
-using DeclarationDGI;
 using WF = System.Windows.Forms;
 
 namespace DeclarationDGI

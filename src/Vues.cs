@@ -1,7 +1,4 @@
-using System.Net.Http;
-using System.Text.Json;
 using System.Windows.Forms;
-using Microsoft.Data.Sqlite;
 
 namespace DeclarationDGI;
 

@@ -596,6 +596,16 @@ public class MainForm : FormBase
         _ => new ParametresPage(this)
     };
 
+    /// <summary>Met <paramref name="vue"/> seule dans le cadre principal.</summary>
+    private void PlacerDansCadre(Control vue)
+    {
+        // Clear only detaches the controls. Cached pages in _pages are reused on the next visit,
+        // so they must not be disposed here; a payment page or company form left open is released.
+        foreach (Control c in contenu.Controls.Cast<Control>().Except(_pages.Values).ToList()) c.Dispose();
+        contenu.Controls.Clear();
+        contenu.Controls.Add(vue);
+    }
+
     public void Aller(string nom)
     {
         // The right is checked here too, because navigation can come from notifications and code,
@@ -606,11 +616,7 @@ public class MainForm : FormBase
             page = CreerPage(nom);
             _pages[nom] = page;
         }
-        // Clear only detaches the controls. Cached pages in _pages are reused on the next visit,
-        // so they must not be disposed here; a payment page or company form left open is released.
-        foreach (Control c in contenu.Controls.Cast<Control>().Except(_pages.Values).ToList()) c.Dispose();
-        contenu.Controls.Clear();
-        contenu.Controls.Add(page);
+        PlacerDansCadre(page);
         // The cleared page may have held the focus: the frame takes it, so shortcuts still reach the window.
         contenu.Focus();
         _courante = nom;
@@ -637,8 +643,7 @@ public class MainForm : FormBase
             page.Dispose();
             Aller("Paiements");
         });
-        contenu.Controls.Clear();
-        contenu.Controls.Add(page);
+        PlacerDansCadre(page);
     }
 
     public void RafraichirPage()
@@ -779,9 +784,7 @@ public class MainForm : FormBase
         f.TopLevel = false;
         f.FormBorderStyle = FormBorderStyle.None;
         f.Dock = DockStyle.Fill;
-        foreach (Control c in contenu.Controls.Cast<Control>().Except(_pages.Values).ToList()) c.Dispose();
-        contenu.Controls.Clear();
-        contenu.Controls.Add(f);
+        PlacerDansCadre(f);
         f.Termine += ok =>
         {
             // The callback runs before the form is removed, so data is saved before Aller
